@@ -1,0 +1,183 @@
+using TelmeNo;
+using SatBrivaDor;
+using System;
+using System.Collections.Generic;
+using System.Runtime.ConstrainedExecution;
+using WebSocketSharp;
+using WebSocketSharp.Server;
+
+namespace AldeVo
+{
+    public class WebSocketImpressao : WebSocketBehavior
+    {
+        static List<string> listaNumeroSessao = new List<string>();
+
+        protected override void OnMessage(MessageEventArgs e)
+        {
+            String message = Print(e.Data);
+            base.Send(message);
+        }
+        public String Print(string dadosImpressoes)
+        {
+            try
+            {
+                string untilTeste = null;
+                if (dadosImpressoes != null && dadosImpressoes != "" && dadosImpressoes.Length > 0 && dadosImpressoes.IndexOf("COMANDA") > 0)
+                {
+                    untilTeste = dadosImpressoes.Substring(dadosImpressoes.IndexOf("COMANDA"), dadosImpressoes.IndexOf("COMANDA")+1);
+                    Console.WriteLine("\n\n(GESTOR) 2 - Entrou no PRINT do WebSocketImpressao: "+ untilTeste);
+                }
+                string[] impressoes = dadosImpressoes.Split(new string[] { "&&&" }, StringSplitOptions.None);
+
+                String[] quebraDeDados;
+                quebraDeDados = dadosImpressoes.Split(new string[] { "|||" }, StringSplitOptions.None);
+
+                String tipoComando = quebraDeDados[0];
+
+                if (tipoComando.Equals("INTEGRACAO_PNM"))
+                {
+                    IntegracaoPedidos integracao = new IntegracaoPedidos();
+                    integracao.BuscarPedidosTalvarex(quebraDeDados[1]);
+                    return "ok";
+                }
+                else if (tipoComando.Equals("INTEGRACAO_PNM_MESA"))
+                {
+                    IntegracaoPedidos integracao = new IntegracaoPedidos();
+                    integracao.BuscarPedidosMesaTalvarex(quebraDeDados[1]);
+                    return "ok";
+                }
+                else if (tipoComando.Equals("INTEGRACAO_BALANCA"))
+                {
+                    Log.Logar("WSImpressao - Entrou if INTEGRACAO_BALANCA e setou peso 1", false);
+                    Balanca.Peso = 1;
+
+                    if (IntegracaoBalanca.spComunica != null && IntegracaoBalanca.spComunica.IsOpen)
+                    {
+                        Log.Logar("WSImpressao - Balanca está isOpen, vai obterPeso", false);
+                        IntegracaoBalanca.ObterPeso();
+                    }
+                    else
+                        Log.Logar("WSImpressao - Balanca NÃO está isOpen", false);
+                    return Convert.ToString(Balanca.Peso);
+                }
+                else
+                {
+                    string numeroSessao = quebraDeDados[quebraDeDados.Length - 1].Replace("\0", string.Empty);
+                    if (listaNumeroSessao.Contains(numeroSessao))
+                    {
+                        var retornoDuplicado = "Requisição duplicada: " + numeroSessao;
+                        Console.WriteLine(retornoDuplicado);
+                        Log.Logar("Server - Requisição duplicada - " + numeroSessao);
+                        return retornoDuplicado;
+                    }
+                    else 
+                    { 
+                        int posicaoImpressao = 1, posicaoNomeImpressora = 2, posicaoUrlQrCode = 3, posicaoNumeroSessao = 4;
+                        bool primeiroLoop = true;
+                        string retorno = "", retornoBase = "";
+                        foreach (String i in impressoes)
+                        {
+                            quebraDeDados = i.Split(new string[] { "|||" }, StringSplitOptions.None);
+                            if (quebraDeDados.Length > posicaoNumeroSessao)
+                            {
+                                string stringName = quebraDeDados[posicaoNomeImpressora];
+                                string dataHora = System.DateTime.Now.ToString();
+                                Log.Logar("Imprimindo - " + dataHora + " - " + stringName + " QrCode ");
+                                if (LogPedido.Ativo == true)
+                                {
+                                    string dados =  quebraDeDados.Length > 2 ? quebraDeDados[posicaoImpressao] : "inválidos";
+                                    if (dados.Length > 9)
+                                    {
+                                        Log.Logar("Dados:");
+                                        Log.Logar("-----------------------------------------------------------------------");
+                                        Log.Logar(dados);
+                                        Log.Logar(" ");
+                                    }
+                                    else
+                                    {
+                                        Log.Logar("Dados " + dados);
+                                        Log.Logar(" ");
+                                    }
+                                }
+                                Console.WriteLine("\n\n(GESTOR) 3 - Vai instanciar impressao dar .Printing() COM QRCODE: " + untilTeste);
+                                ImpressaoFactory impressao = new ImpressaoFactory(quebraDeDados[posicaoImpressao], stringName, quebraDeDados[posicaoUrlQrCode]);
+                                retorno = impressao.Printing();
+                                Console.WriteLine("\n\n(GESTOR) 4 - Retornou "+retorno+ " do impressao.Printing() COM QRCODE: " + untilTeste);
+                            }
+                            else if (quebraDeDados.Length > 1)
+                            {
+                                string stringName = quebraDeDados.Length > 1 ? quebraDeDados[posicaoNomeImpressora] : "PADRAO";
+                                string dataHora = System.DateTime.Now.ToString();
+                                var impressaoFicha = false;
+                                if (quebraDeDados[posicaoImpressao] != null && quebraDeDados[posicaoImpressao] != "")
+                                {
+                                    if (quebraDeDados[posicaoImpressao].StartsWith("FICHA"))
+                                    {
+                                        impressaoFicha = true;
+                                        quebraDeDados[posicaoImpressao] = quebraDeDados[posicaoImpressao].Substring(5); //Termo "Ficha" esta adicionado ao contrario da url qrcode
+                                    }
+                                }
+                                
+                                Log.Logar("Imprimindo - " + dataHora + " - " + stringName + " ");
+                                if (LogPedido.Ativo == true)
+                                {
+                                    string dados = quebraDeDados.Length > 2 ? quebraDeDados[posicaoImpressao] : "inválidos";
+                                    if (dados.Length > 9)
+                                    {
+                                        Log.Logar("Dados:");
+                                        Log.Logar("-----------------------------------------------------------------------");
+                                        Log.Logar(dados);
+                                        Log.Logar(" ");
+                                    }
+                                    else
+                                    {
+                                        Log.Logar("Dados " + dados);
+                                        Log.Logar(" ");
+                                    }
+                                }
+                                Console.WriteLine("\n\n(GESTOR) 3 - Vai instanciar impressao dar .Printing() SEM QRCODE: " + untilTeste);
+                                ImpressaoFactory impressao = null;
+                                if (impressaoFicha == false || impressaoFicha == null)
+                                {
+                                    impressao = new ImpressaoFactory(quebraDeDados[posicaoImpressao], stringName);
+                                }
+                                else
+                                {
+                                    impressao = new ImpressaoFactory(quebraDeDados[posicaoImpressao], stringName, true);
+                                }
+                                
+                                retornoBase = impressao.Printing();
+                                impressaoFicha = false;
+                                Console.WriteLine("\n\n(GESTOR) 4 - Retornou " + retorno + " do impressao.Printing() SEM QRCODE: " + untilTeste);
+                                if (!retornoBase.Equals("ok"))
+                                {
+                                    retorno = retorno + retornoBase + ",";
+                                }
+                            }
+                            if (primeiroLoop)
+                            {
+                                posicaoImpressao = 0;
+                                posicaoNomeImpressora = 1;
+                                posicaoUrlQrCode = 2;
+                                posicaoNumeroSessao = 3;
+                                primeiroLoop = false;
+                            }
+                        }
+                        listaNumeroSessao.Add(numeroSessao);
+                        if (retorno.Equals(""))
+                        {
+                            retorno = "ok";
+                        }
+                        return retorno;
+                    }
+                }
+            }
+            catch (Exception e)
+            {
+                String erro = e.InnerException != null ? e.Message + " - " + e.InnerException.Message : e.Message;
+                Log.Logar("Erro ao imprimir: " + erro);
+                return erro;
+            }
+        }
+    }
+}

@@ -1,0 +1,141 @@
+using System;
+using System.IO;
+using System.Data;
+using System.Windows.Forms;
+using System.Data.SQLite;
+
+namespace TelmeNo.Sqlite {
+    public class DatabaseHelper{
+        static SQLiteConnection sqliteConnection;
+        static String diretorioGlobal;
+
+        public DatabaseHelper() {
+        }
+        /// <summary>
+        /// Every call opens a new connection and overwrites the static field; earlier connections
+        /// are left open.
+        /// </summary>
+        static SQLiteConnection DbConnection() {
+            String diretorio = RetornaDiretorio();
+
+            sqliteConnection = new SQLiteConnection("Data Source=" + diretorio + "\\db.sqlite; Version=3;");
+            sqliteConnection.Open();
+            return sqliteConnection;
+        }
+
+        /// <summary>
+        /// Directory of the running executable, or null when the first command-line argument is
+        /// empty.
+        /// </summary>
+        static String RetornaDiretorio() {
+            String text = null;
+            String text2 = System.Environment.GetCommandLineArgs()[0];
+            if (text2 != null && text2 != "") {
+                text = System.IO.Path.GetDirectoryName(text2);
+            }
+            return text;
+        }
+
+        public static void CriarBancoSqlite()
+        {
+            try
+            {   
+                String text = "";
+                // diretorioGlobal is never assigned in this class, so this branch always falls
+                // back to the executable directory.
+                if (diretorioGlobal != null && diretorioGlobal != "")
+                {
+                    text = diretorioGlobal;
+                }
+                else
+                {
+                    text = RetornaDiretorio();
+                }
+                // Creates the file only once; an existing database is kept as it is.
+                if (text != null && text != "" && !File.Exists(text + "\\db.sqlite"))
+                {
+                    SQLiteConnection.CreateFile(text + "\\db.sqlite");
+                }
+            }
+            catch (Exception err)
+            {
+                throw err;
+            }
+        }
+
+        public static void CriarTabelaSqlite()
+        {
+            try {
+                using(SQLiteCommand cmd = DbConnection().CreateCommand()) {
+                    // No key or unique constraint, so the same NOME_CONFIGURACAO can be stored
+                    // more than once.
+                    cmd.CommandText = "CREATE TABLE IF NOT EXISTS CONFIGURACAO(NOME_CONFIGURACAO VARCHAR(50), VALOR VARCHAR(250))";
+                    cmd.ExecuteNonQuery();
+                }
+            }
+            catch(Exception err) {
+                throw err;
+            }
+        }
+
+        /// <summary>
+        /// The nome argument is not used in the query; this returns VALOR of the last row read, or
+        /// "" when the table is empty.
+        /// </summary>
+        public static string ObterConfiguracaoByNome(string nome) {
+            String valor = "";
+            try {
+                using(SQLiteCommand cmd = DbConnection().CreateCommand()) {
+
+                    cmd.CommandText = "SELECT * FROM CONFIGURACAO";
+                    cmd.CommandType = CommandType.Text;
+
+                    // The reader is not disposed here; it stays open with the connection.
+                    SQLiteDataReader sqLiteDataAdapter1 = cmd.ExecuteReader();
+                    if (sqLiteDataAdapter1.HasRows) {
+                        while (sqLiteDataAdapter1.Read()) {
+                            valor = sqLiteDataAdapter1["VALOR"].ToString();
+                        }
+                    }
+                    return valor;
+                }
+            }
+            catch(Exception e) {
+                throw e;
+            }
+            
+        }
+
+        /// <summary>
+        /// Always inserts; to replace a value, call Deletar first, or duplicate rows remain.
+        /// </summary>
+        public static void Salvar(ConfiguracaoVo configuracaoVo) {
+            try {
+                using (SQLiteCommand cmd = DbConnection().CreateCommand()) {
+                    cmd.CommandText = "INSERT INTO CONFIGURACAO(NOME_CONFIGURACAO, VALOR) values (@nomeConfiguracao, @valor)";
+                    cmd.Parameters.AddWithValue("@nomeConfiguracao", configuracaoVo.nomeConfiguracao);
+                    cmd.Parameters.AddWithValue("@valor", configuracaoVo.valor);
+                    cmd.ExecuteNonQuery();
+                }
+
+            }
+            catch (Exception err) {
+                throw err;
+            }
+        }
+
+        public static void Deletar(ConfiguracaoVo configuracaoVo) {
+            try {
+                using (SQLiteCommand sqlCmd = new SQLiteCommand(DbConnection())) {
+                    // Removes every row with this name, including duplicates.
+                    sqlCmd.CommandText = "DELETE FROM CONFIGURACAO Where NOME_CONFIGURACAO=@nomeConfiguracao";
+                    sqlCmd.Parameters.AddWithValue("@nomeConfiguracao", configuracaoVo.nomeConfiguracao);
+                    sqlCmd.ExecuteNonQuery();
+                }
+            }
+            catch(Exception err) {
+                throw err;
+            }
+        }
+    }
+}
