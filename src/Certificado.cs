@@ -381,7 +381,7 @@ public class RequestTALVAREX
         }
     }
 
-    private static string url = "https://app2.servico-pedidos.example/pedidosService/";
+    private static string url = Util.GetSetting("urlServicoPedidos");
 
 
 }

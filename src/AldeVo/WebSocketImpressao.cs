@@ -24,7 +24,7 @@ namespace AldeVo
                 string untilTeste = null;
                 if (dadosImpressoes != null && dadosImpressoes != "" && dadosImpressoes.Length > 0 && dadosImpressoes.IndexOf("COMANDA") > 0)
                 {
-                    untilTeste = dadosImpressoes.Substring(dadosImpressoes.IndexOf("COMANDA"), dadosImpressoes.IndexOf("COMANDA")+1);
+                    untilTeste = dadosImpressoes.Substring(dadosImpressoes.IndexOf("COMANDA"), Math.Min(dadosImpressoes.IndexOf("COMANDA") + 1, dadosImpressoes.Length - dadosImpressoes.IndexOf("COMANDA")));
                     Console.WriteLine("\n\n(GESTOR) 2 - Entrou no PRINT do WebSocketImpressao: "+ untilTeste);
                 }
                 string[] impressoes = dadosImpressoes.Split(new string[] { "&&&" }, StringSplitOptions.None);
@@ -48,16 +48,16 @@ namespace AldeVo
                 }
                 else if (tipoComando.Equals("INTEGRACAO_BALANCA"))
                 {
-                    Log.Logar("WSImpressao - Entrou if INTEGRACAO_BALANCA e setou peso 1", false);
+                    SatBrivaDor.Log.Logar("WSImpressao - Entrou if INTEGRACAO_BALANCA e setou peso 1", false);
                     Balanca.Peso = 1;
 
                     if (IntegracaoBalanca.spComunica != null && IntegracaoBalanca.spComunica.IsOpen)
                     {
-                        Log.Logar("WSImpressao - Balanca está isOpen, vai obterPeso", false);
+                        SatBrivaDor.Log.Logar("WSImpressao - Balanca está isOpen, vai obterPeso", false);
                         IntegracaoBalanca.ObterPeso();
                     }
                     else
-                        Log.Logar("WSImpressao - Balanca NÃO está isOpen", false);
+                        SatBrivaDor.Log.Logar("WSImpressao - Balanca NÃO está isOpen", false);
                     return Convert.ToString(Balanca.Peso);
                 }
                 else
@@ -67,7 +67,7 @@ namespace AldeVo
                     {
                         var retornoDuplicado = "Requisição duplicada: " + numeroSessao;
                         Console.WriteLine(retornoDuplicado);
-                        Log.Logar("Server - Requisição duplicada - " + numeroSessao);
+                        SatBrivaDor.Log.Logar("Server - Requisição duplicada - " + numeroSessao);
                         return retornoDuplicado;
                     }
                     else 
@@ -82,21 +82,21 @@ namespace AldeVo
                             {
                                 string stringName = quebraDeDados[posicaoNomeImpressora];
                                 string dataHora = System.DateTime.Now.ToString();
-                                Log.Logar("Imprimindo - " + dataHora + " - " + stringName + " QrCode ");
+                                SatBrivaDor.Log.Logar("Imprimindo - " + dataHora + " - " + stringName + " QrCode ");
                                 if (LogPedido.Ativo == true)
                                 {
                                     string dados =  quebraDeDados.Length > 2 ? quebraDeDados[posicaoImpressao] : "inválidos";
                                     if (dados.Length > 9)
                                     {
-                                        Log.Logar("Dados:");
-                                        Log.Logar("-----------------------------------------------------------------------");
-                                        Log.Logar(dados);
-                                        Log.Logar(" ");
+                                        SatBrivaDor.Log.Logar("Dados:");
+                                        SatBrivaDor.Log.Logar("-----------------------------------------------------------------------");
+                                        SatBrivaDor.Log.Logar(dados);
+                                        SatBrivaDor.Log.Logar(" ");
                                     }
                                     else
                                     {
-                                        Log.Logar("Dados " + dados);
-                                        Log.Logar(" ");
+                                        SatBrivaDor.Log.Logar("Dados " + dados);
+                                        SatBrivaDor.Log.Logar(" ");
                                     }
                                 }
                                 Console.WriteLine("\n\n(GESTOR) 3 - Vai instanciar impressao dar .Printing() COM QRCODE: " + untilTeste);
@@ -118,21 +118,21 @@ namespace AldeVo
                                     }
                                 }
                                 
-                                Log.Logar("Imprimindo - " + dataHora + " - " + stringName + " ");
+                                SatBrivaDor.Log.Logar("Imprimindo - " + dataHora + " - " + stringName + " ");
                                 if (LogPedido.Ativo == true)
                                 {
                                     string dados = quebraDeDados.Length > 2 ? quebraDeDados[posicaoImpressao] : "inválidos";
                                     if (dados.Length > 9)
                                     {
-                                        Log.Logar("Dados:");
-                                        Log.Logar("-----------------------------------------------------------------------");
-                                        Log.Logar(dados);
-                                        Log.Logar(" ");
+                                        SatBrivaDor.Log.Logar("Dados:");
+                                        SatBrivaDor.Log.Logar("-----------------------------------------------------------------------");
+                                        SatBrivaDor.Log.Logar(dados);
+                                        SatBrivaDor.Log.Logar(" ");
                                     }
                                     else
                                     {
-                                        Log.Logar("Dados " + dados);
-                                        Log.Logar(" ");
+                                        SatBrivaDor.Log.Logar("Dados " + dados);
+                                        SatBrivaDor.Log.Logar(" ");
                                     }
                                 }
                                 Console.WriteLine("\n\n(GESTOR) 3 - Vai instanciar impressao dar .Printing() SEM QRCODE: " + untilTeste);
@@ -175,7 +175,7 @@ namespace AldeVo
             catch (Exception e)
             {
                 String erro = e.InnerException != null ? e.Message + " - " + e.InnerException.Message : e.Message;
-                Log.Logar("Erro ao imprimir: " + erro);
+                SatBrivaDor.Log.Logar("Erro ao imprimir: " + erro);
                 return erro;
             }
         }
