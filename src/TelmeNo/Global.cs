@@ -73,7 +73,7 @@ namespace TelmeNo
                     {
                         System.IO.Directory.CreateDirectory(path);
                     }
-                    string arquivoComanda = path + "\\" + numero + ".xml";
+                    string arquivoComanda = path + System.IO.Path.DirectorySeparatorChar + numero + ".xml";
                     if (!ArquivoDentroDaPasta(path, arquivoComanda))
                     {
                         throw new ArgumentException("Número de comanda inválido: " + numero);
@@ -131,7 +131,7 @@ namespace TelmeNo
 
         private static bool ArquivoDentroDaPasta(string pasta, string arquivo)
         {
-            string pastaCompleta = System.IO.Path.GetFullPath(pasta).TrimEnd('\\', '/') + "\\";
+            string pastaCompleta = System.IO.Path.GetFullPath(pasta).TrimEnd('\\', '/') + System.IO.Path.DirectorySeparatorChar;
             string arquivoCompleto = System.IO.Path.GetFullPath(arquivo);
             return arquivoCompleto.StartsWith(pastaCompleta, StringComparison.OrdinalIgnoreCase)
                 && arquivoCompleto.Length > pastaCompleta.Length;
