@@ -235,12 +235,12 @@ namespace PedidosService
 
         // A closed tab is blocked. An unknown number is a new tab: accepted here, and created by
         // the first order finished on it (ENCERRAR_PEDIDO), as the dialog has no "unknown tab"
-        // message, only "COMANDA BLOQUEADA" for this refusal.
+        // message, only "COMANDA BLOQUEADA" for this refusal (also shown for a malformed number).
         JObject ProcessoComanda(JObject vo)
         {
             string id = IdComanda(vo, "identificadorComanda");
-            if (id == "")
-                return Resposta(vo, Danger, 3, "Comanda não informada.");
+            if (!Valido(id))
+                return Resposta(vo, Danger, 3, "Comanda inválida.");
             var comanda = Acha(id);
             if (comanda != null && !comanda.Aberta)
                 return Resposta(vo, Danger, 3, "Comanda bloqueada.");
@@ -250,8 +250,8 @@ namespace PedidosService
         JObject EncerrarPedido(JObject vo)
         {
             string id = IdComanda(vo, "identificadorComanda");
-            if (id == "")
-                return Resposta(vo, Danger, 3, "Comanda não informada.");
+            if (!Valido(id))
+                return Resposta(vo, Danger, 3, "Comanda inválida.");
             var comanda = Acha(id);
             if (comanda != null && !comanda.Aberta)
                 return Resposta(vo, Danger, 3, "Comanda bloqueada.");
@@ -337,7 +337,7 @@ namespace PedidosService
             var destino = Acha(idDestino);
             if (origem == null || !origem.Aberta || origem.Linhas.Count == 0)
                 return Resposta(vo, Danger, 3, "Comanda de origem inválida.");
-            if (idDestino == "" || string.Equals(idOrigem, idDestino, StringComparison.OrdinalIgnoreCase) || (destino != null && !destino.Aberta))
+            if (!Valido(idDestino) || string.Equals(idOrigem, idDestino, StringComparison.OrdinalIgnoreCase) || (destino != null && !destino.Aberta))
                 return Resposta(vo, Danger, 3, "Comanda de destino inválida.");
             if (destino == null)
             {
@@ -522,6 +522,10 @@ namespace PedidosService
             vo[campo] = id;
             return id;
         }
+
+        /// <summary>A tab number a new tab may have: letters and digits only (so "20,2f5", which
+        /// the dialog sends for "20,2,15", is refused rather than opened).</summary>
+        static bool Valido(string identificador) => identificador.Length > 0 && identificador.All(char.IsLetterOrDigit);
 
         static string Normaliza(string identificador) => (identificador ?? "").Trim().TrimEnd('.').Trim();
 

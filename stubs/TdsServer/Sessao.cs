@@ -24,7 +24,6 @@ namespace TdsServer
         private readonly Stream rede;
         private readonly Banco banco;
         private int tamanhoPacote = 4096;
-        private uint versaoTds = 0x74000004;
 
         public Sessao(Stream rede, Banco banco)
         {
@@ -60,7 +59,7 @@ namespace TdsServer
                             default: throw new NotSupportedException("TdsServer: packet type 0x" + tipo.ToString("X2") + " is not supported.");
                         }
                     }
-                    catch (Exception ex) when (!(ex is IOException))
+                    catch (Exception ex)
                     {
                         saida = new Saida();
                         Erro(saida, 50000, ex.Message);
@@ -161,7 +160,8 @@ namespace TdsServer
         private void ResponderLogin(byte[] m, Saida s)
         {
             var r = new Leitor(m);
-            r.Pos = 4; versaoTds = r.UInt();
+            r.Pos = 4;
+            uint versaoTds = r.UInt();
             int pedido = r.Int();
             r.Pos = 68;
             int ibBanco = r.UShort(), cchBanco = r.UShort();
@@ -176,7 +176,7 @@ namespace TdsServer
             const string programa = "Microsoft SQL Server";
             s.Byte(0xAD);
             s.UShort((ushort)(1 + 4 + 1 + programa.Length * 2 + 4));
-            s.Byte(1);   // T-SQL
+            s.Byte(1);   // T-SQL; then the TDS version the client asked for, big-endian
             s.Byte((byte)(versaoTds >> 24)); s.Byte((byte)(versaoTds >> 16)); s.Byte((byte)(versaoTds >> 8)); s.Byte((byte)versaoTds);
             s.BVarChar(programa);
             s.Byte(15); s.Byte(0); s.Byte(0x07); s.Byte(0xD0);
@@ -330,7 +330,7 @@ namespace TdsServer
                     {
                         int dias = r.Int();
                         long tiques = r.UInt();
-                        dt = new DateTime(1900, 1, 1).AddDays(dias).AddTicks((long)Math.Round(tiques * (TimeSpan.TicksPerSecond / 300.0)));
+                        dt = new DateTime(1900, 1, 1).AddDays(dias).AddMilliseconds(Math.Round(tiques * 10 / 3.0));
                     }
                     return dt.ToString("yyyy-MM-dd HH:mm:ss.fff", CultureInfo.InvariantCulture);
                 case 0x28:   // DATEN: 3 bytes, days since 0001-01-01
@@ -412,6 +412,7 @@ namespace TdsServer
         private static void Erro(Saida s, int numero, string mensagem)
         {
             const string servidor = "TdsServer";
+            if (mensagem.Length > 4000) mensagem = mensagem.Substring(0, 4000);
             s.Byte(0xAA);
             s.UShort((ushort)(4 + 1 + 1 + 2 + mensagem.Length * 2 + 1 + servidor.Length * 2 + 1 + 4));
             s.Int(numero);
