@@ -10,7 +10,7 @@ namespace TelmeNo.Tests
     /// <summary>
     /// Starts the program once, as Program.Main does, for every test of the collection.
     /// </summary>
-    public class Programa
+    public class Programa : IDisposable
     {
         public static readonly string Pasta = Path.GetDirectoryName(Environment.GetCommandLineArgs()[0]);
         public static readonly string Impressora = "/tmp/telmeno-impressora";
@@ -47,6 +47,11 @@ namespace TelmeNo.Tests
                 tela.Send(_ => acao(), null);
             else
                 tela.Post(_ => acao(), null);
+        }
+
+        public void Dispose()
+        {
+            NaTela(Application.ExitThread);
         }
 
         /// <summary>
