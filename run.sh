@@ -43,9 +43,14 @@ test)
 start)
     instalar
     servicos
-    dotnet build src -v q
+    for p in src stubs/TdsServer stubs/PedidosService; do dotnet build $p -v q; done
+    # the stand-ins: the POS database (TDS, rows in /tmp/telmeno-pdv.sqlite) and the ordering platform
+    pgrep -f "TdsServer.exe 14330" >/dev/null || (mono stubs/TdsServer/bin/Debug/net48/TdsServer.exe 14330 /tmp/telmeno-pdv.sqlite >/tmp/tdsserver.log 2>&1 &)
+    pgrep -f "PedidosService.exe 18080" >/dev/null || (mono stubs/PedidosService/bin/Debug/net48/PedidosService.exe 18080 >/tmp/pedidosservice.log 2>&1 &)
     pgrep -x trayer >/dev/null || (trayer --edge top --align right --widthtype request --height 24 >/dev/null 2>&1 &)
     cd src/bin/Debug/net48
+    sed -i -e 's|"nomeConexaoTc" value="[^"]*"|"nomeConexaoTc" value="127.0.0.1,14330"|' \
+        -e 's|"urlServicoPedidos" value="[^"]*"|"urlServicoPedidos" value="http://127.0.0.1:18080/pedidosService/"|' TelmeNo.exe.config
     mkdir -p c:/logImpressaoTalvarex
     exec mono TelmeNo.exe
     ;;
