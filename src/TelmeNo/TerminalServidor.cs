@@ -59,7 +59,7 @@ namespace TelmeNo
         }
 
         /// <summary>
-        /// Accept loop that runs until the thread is aborted.
+        /// Accept loop that runs until the listener is stopped.
         /// </summary>
         private void ServerConnectionRequest()
         {
@@ -102,6 +102,7 @@ namespace TelmeNo
                         {
                             Microterminal.Close();
                         }
+                        return;
                     }
                 }
 

@@ -473,18 +473,12 @@ namespace PedidosService
                 return dados.Usuarios.Where(u => logados.Contains((int)u["id"])).Select(u => (string)u["email"]).ToList();
         }
 
-        public PedidoAguardando AdicionarPedidoAguardando(string tipo, int id, int idLocal, string texto, string identificador = null)
+        public void AdicionarPedidoAguardando(PedidoAguardando pedido)
         {
-            if (tipo != "COMANDA" && tipo != "DELIVERY")
-                throw new ArgumentException("tipo must be COMANDA or DELIVERY", nameof(tipo));
-            var pedido = new PedidoAguardando { Tipo = tipo, Id = id, IdLocal = idLocal, Texto = texto, Identificador = identificador };
             lock (trava)
             {
-                if (dados.PedidosAguardando.Any(p => p.Tipo == tipo && p.Id == id))
-                    throw new InvalidOperationException(tipo + " " + id + " is already waiting");
                 AjustaPedido(pedido);
                 dados.PedidosAguardando.Add(pedido);
-                return pedido.Copia();
             }
         }
 

@@ -96,8 +96,7 @@ namespace PedidosService
         public IList<string> Chamadas() { lock (chamadas) return chamadas.ToArray(); }
 
         /// <summary>Adds an order waiting to be printed (tipo COMANDA or DELIVERY).</summary>
-        public PedidoAguardando AdicionarPedidoAguardando(string tipo, int id, int idLocal, string texto, string identificador = null)
-            => estado.AdicionarPedidoAguardando(tipo, id, idLocal, texto, identificador);
+        public void AdicionarPedidoAguardando(PedidoAguardando pedido) => estado.AdicionarPedidoAguardando(pedido);
 
         // ---------- HTTP ----------
 

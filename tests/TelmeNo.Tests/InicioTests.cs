@@ -1,8 +1,6 @@
 using System.Data.SQLite;
 using System.IO;
 using System.Linq;
-using System.Reflection;
-using System.Threading;
 using System.Windows.Forms;
 using Xunit;
 
@@ -34,7 +32,7 @@ namespace TelmeNo.Tests
         [Fact]
         public void MenuAbreJanelaEAlternaLogPedido()
         {
-            var icone = (NotifyIcon)typeof(SatBrivaDor.AldeVoContext).GetField("notifyIcon", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(programa.Contexto);
+            NotifyIcon icone = programa.Icone;
             Menu.MenuItemCollection itens = icone.ContextMenu.MenuItems;
             Assert.Equal(new[] { "Versão: 1.0.0.0", "-", "Informações", "-", "Ativar log pedido", "-", "Exit" }, itens.Cast<MenuItem>().Select(i => i.Text));
 
@@ -44,13 +42,10 @@ namespace TelmeNo.Tests
             programa.NaTela(() => icone.ContextMenu.MenuItems[4].PerformClick());
             Assert.False(LogPedido.Ativo);
 
-            var janela = (SatBrivaDor.Configuration)typeof(SatBrivaDor.AldeVoContext).GetField("configWindow", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(programa.Contexto);
-            programa.NaTela(() => icone.ContextMenu.MenuItems[2].PerformClick(), false);
-            for (int i = 0; i < 100 && !janela.Visible; i++)
-                Thread.Sleep(100);
-            Assert.True(janela.Visible);
-            Assert.Single(janela.Controls.Find("btnLogin", false));
-            programa.NaTela(janela.Close);
+            programa.FecharJanela();
+            programa.AbrirJanela();
+            Assert.True(programa.Janela.Visible);
+            Assert.Equal("Entrar", programa.Controle("btnLogin").Text);
         }
     }
 }

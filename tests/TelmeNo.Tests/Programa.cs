@@ -1,5 +1,7 @@
 using System;
 using System.IO;
+using System.Linq;
+using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
 using WebSocketSharp;
@@ -16,6 +18,8 @@ namespace TelmeNo.Tests
         public static readonly string Impressora = "/tmp/telmeno-impressora";
 
         internal SatBrivaDor.AldeVoContext Contexto;
+        public readonly PedidosService.Servidor Plataforma = PedidosService.Servidor.Start(18080);
+        public readonly TdsServer.Servidor Pdv = TdsServer.Servidor.Start(11433, Path.Combine(Path.GetTempPath(), "pdv-" + Path.GetRandomFileName()));
         private SynchronizationContext tela;
 
         /// <summary>
@@ -39,6 +43,58 @@ namespace TelmeNo.Tests
         }
 
         /// <summary>
+        /// The window "Informações" of the running program.
+        /// </summary>
+        internal SatBrivaDor.Configuration Janela
+        {
+            get { return (SatBrivaDor.Configuration)typeof(SatBrivaDor.AldeVoContext).GetField("configWindow", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Contexto); }
+        }
+
+        internal NotifyIcon Icone
+        {
+            get { return (NotifyIcon)typeof(SatBrivaDor.AldeVoContext).GetField("notifyIcon", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Contexto); }
+        }
+
+        internal Control Controle(string nome)
+        {
+            return Janela.Controls.Find(nome, false).Single();
+        }
+
+        /// <summary>
+        /// Opens the window from the tray menu, as a user does, unless it is open.
+        /// </summary>
+        internal void AbrirJanela()
+        {
+            if (!Janela.Visible)
+                NaTela(Icone.ContextMenu.MenuItems[2].PerformClick, false);
+            for (int i = 0; i < 100 && !Janela.Visible; i++)
+                Thread.Sleep(100);
+        }
+
+        /// <summary>
+        /// Closes the window and lets its modal loop end.
+        /// </summary>
+        internal void FecharJanela()
+        {
+            if (Janela.Visible)
+                NaTela(Janela.Close);
+            for (int i = 0; i < 5; i++)
+            {
+                Thread.Sleep(100);
+                NaTela(() => { });
+            }
+        }
+
+        /// <summary>
+        /// Clicks a button of the window, opening it first.
+        /// </summary>
+        internal void Clicar(string botao)
+        {
+            AbrirJanela();
+            NaTela(((Button)Controle(botao)).PerformClick);
+        }
+
+        /// <summary>
         /// Runs an action on the program's window thread; Post returns at once, as a click does.
         /// </summary>
         public void NaTela(Action acao, bool espera = true)
@@ -51,7 +107,15 @@ namespace TelmeNo.Tests
 
         public void Dispose()
         {
-            NaTela(Application.ExitThread);
+            FecharJanela();
+            NaTela(() =>
+            {
+                Icone.Dispose();
+                Janela.Dispose();
+                Application.ExitThread();
+            });
+            Plataforma.Stop();
+            Pdv.Stop();
         }
 
         /// <summary>
