@@ -121,8 +121,6 @@ namespace PedidosService
         readonly Dados dados;
         readonly HashSet<int> logados = new HashSet<int>();
         readonly List<PedidoAguardando> impressos = new List<PedidoAguardando>();
-        readonly List<string> ticketsCozinha = new List<string>();
-        readonly List<string> extratos = new List<string>();
 
         public Estado(string arquivoDados)
         {
@@ -142,8 +140,6 @@ namespace PedidosService
             foreach (var p in dados.PedidosAguardando)
                 AjustaPedido(p);
         }
-
-        public string Impressora => dados.Impressora;
 
         // ---------- login and the Basic token ----------
 
@@ -302,7 +298,6 @@ namespace PedidosService
                 }
                 tickets.Add("|||" + texto + "|||" + dados.Impressora + "|||cozinha-" + Limpa(id) + "-" + Guid.NewGuid().ToString("N"));
             }
-            ticketsCozinha.AddRange(tickets);
             vo["produtosParaCozinhaMicroterminal"] = new JArray(tickets);
             vo["valorTotal"] = comanda.Total;
             return Resposta(vo, Success, 1, "Pedido finalizado.");
@@ -381,7 +376,6 @@ namespace PedidosService
             texto.Append('\n').Append(traco);
             texto.Append("\n<bold>TOTAL: R$ ").Append(comanda.Total.ToString("N2", PtBr));
             string extrato = "|||" + texto + "|||" + dados.Impressora + "|||extrato-" + Limpa(comanda.Identificador) + "-" + Guid.NewGuid().ToString("N");
-            extratos.Add(extrato);
             vo["extrato"] = extrato;
             vo["valorTotal"] = comanda.Total;
             return Resposta(vo, Success, 1, "Extrato da comanda.");
@@ -461,17 +455,7 @@ namespace PedidosService
 
         public List<PedidoAguardando> PedidosAguardando() { lock (trava) return dados.PedidosAguardando.Select(p => p.Copia()).ToList(); }
         public List<PedidoAguardando> PedidosImpressos() { lock (trava) return impressos.Select(p => p.Copia()).ToList(); }
-        public List<Comanda> Comandas() { lock (trava) return dados.Comandas.Select(c => c.Copia()).ToList(); }
         public Comanda Comanda(string identificador) { lock (trava) return Acha(Normaliza(identificador))?.Copia(); }
-        public List<Operador> Operadores() { lock (trava) return dados.Operadores.ToList(); }
-        public List<Produto> Produtos() { lock (trava) return dados.Produtos.ToList(); }
-        public List<string> TicketsCozinha() { lock (trava) return ticketsCozinha.ToList(); }
-        public List<string> Extratos() { lock (trava) return extratos.ToList(); }
-        public List<string> UsuariosLogados()
-        {
-            lock (trava)
-                return dados.Usuarios.Where(u => logados.Contains((int)u["id"])).Select(u => (string)u["email"]).ToList();
-        }
 
         public void AdicionarPedidoAguardando(PedidoAguardando pedido)
         {

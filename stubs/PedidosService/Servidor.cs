@@ -21,7 +21,6 @@ namespace PedidosService
         readonly HttpListener ouvinte = new HttpListener();
         readonly Estado estado;
         readonly Thread laco;
-        readonly List<string> chamadas = new List<string>();
         volatile bool parando;
 
         /// <summary>Port it listens on.</summary>
@@ -72,28 +71,6 @@ namespace PedidosService
 
         /// <summary>The tab with this number, or null.</summary>
         public Comanda Comanda(string identificador) => estado.Comanda(identificador);
-
-        public IList<Comanda> Comandas() => estado.Comandas();
-
-        public IList<Produto> Produtos() => estado.Produtos();
-
-        public IList<Operador> Operadores() => estado.Operadores();
-
-        /// <summary>The kitchen printer named in the data.</summary>
-        public string Impressora => estado.Impressora;
-
-        /// <summary>Every kitchen ticket ENCERRAR_PEDIDO handed out (/impressao messages).</summary>
-        public IList<string> TicketsCozinha() => estado.TicketsCozinha();
-
-        /// <summary>Every statement IMPRIMIR_PRODUTO handed out (/impressao messages).</summary>
-        public IList<string> Extratos() => estado.Extratos();
-
-        /// <summary>E-mails of the users that logged in.</summary>
-        public IList<string> UsuariosLogados() => estado.UsuariosLogados();
-
-        /// <summary>Calls received, as "&lt;route&gt; &lt;status&gt;" (with the process for the
-        /// microterminal: "MicroterminalComandas/comandoMicroterminal OPERADOR 200").</summary>
-        public IList<string> Chamadas() { lock (chamadas) return chamadas.ToArray(); }
 
         /// <summary>Adds an order waiting to be printed (tipo COMANDA or DELIVERY).</summary>
         public void AdicionarPedidoAguardando(PedidoAguardando pedido) => estado.AdicionarPedidoAguardando(pedido);
@@ -190,10 +167,7 @@ namespace PedidosService
                 resposta = Info("danger", e.GetType().Name + ": " + e.Message);
             }
 
-            string linha = rota + detalhe + " " + status;
-            lock (chamadas)
-                chamadas.Add(linha);
-            Console.WriteLine("PedidosService: " + linha);
+            Console.WriteLine("PedidosService: " + rota + detalhe + " " + status);
 
             try
             {
