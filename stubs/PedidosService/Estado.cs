@@ -245,12 +245,11 @@ namespace PedidosService
 
         JObject EncerrarPedido(JObject vo)
         {
-            string id = IdComanda(vo, "identificadorComanda");
-            if (!Valido(id))
-                return Resposta(vo, Danger, 3, "Comanda inválida.");
+            // The same refusals as COMANDA: a malformed number or a closed tab.
+            if ((int)ProcessoComanda(vo)["codigoMsg"] != 1)
+                return vo;
+            string id = (string)vo["identificadorComanda"];
             var comanda = Acha(id);
-            if (comanda != null && !comanda.Aberta)
-                return Resposta(vo, Danger, 3, "Comanda bloqueada.");
             if (!(vo["listaProdutos"] is JArray lista) || lista.Count == 0)
                 return Resposta(vo, Danger, 3, "Pedido sem produtos.");
 

@@ -58,11 +58,11 @@ namespace TelmeNo.Tests
                     fluxo.WriteByte((byte)tecla);
                     Thread.Sleep(60);
                 }
-                var byte1 = new byte[1024];
+                var lidos = new byte[1024];
                 for (int i = 0; i < 300 && !tela.ToString().Contains(esperado); i++)
                 {
                     if (fluxo.DataAvailable)
-                        tela.Append(Encoding.ASCII.GetString(byte1, 0, fluxo.Read(byte1, 0, byte1.Length)));
+                        tela.Append(Encoding.ASCII.GetString(lidos, 0, fluxo.Read(lidos, 0, lidos.Length)));
                     else
                         Thread.Sleep(50);
                 }
