@@ -90,6 +90,7 @@ public class RotinasMicroterminal
             try
             {
                 SerErr = stream.Read(bytes, 0, bytes.Length);
+                if (SerErr == 0) break;
                 rx = System.Text.Encoding.ASCII.GetString(bytes, 0, SerErr);
                 
                 ServerCompareRx(rx);
@@ -1061,8 +1062,8 @@ public class RotinasMicroterminal
 
         comando = comando.Replace('\r'.ToString(), "");
         comando = comando.Replace('\b'.ToString(), "");
-        comando = comando.Replace(",1", "f");
         comando = comando.Replace(",2,", "m");
+        comando = comando.Replace(",1", "f");
 
         comando = comando.Replace(",3", "t");
 

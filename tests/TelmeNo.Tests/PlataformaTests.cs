@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net.Sockets;
@@ -70,6 +71,11 @@ namespace TelmeNo.Tests
                 tela.Clear();
                 return mostrado;
             }
+
+            public void Fechar()
+            {
+                fluxo.Close();
+            }
         }
 
         [Fact]
@@ -96,10 +102,23 @@ namespace TelmeNo.Tests
                 terminal.Digitar("1\r", "COMANDA:");
                 Assert.Contains("TOTAL DA COMANDA:\u001b[2;1H37,00", terminal.Digitar("15,3\r", "37,00"));
                 terminal.Digitar("\r1\r", "COMANDA:");
+                var linhas12 = programa.Plataforma.Comanda("12").Linhas.Select(l => l.IdProduto).ToList();
+                Assert.Contains("COMANDA TRANSFERIDA", terminal.Digitar("12,2,15\r", "OPERADOR:"));
+                Assert.Empty(programa.Plataforma.Comanda("12").Linhas);
+                Assert.Equal(linhas12, programa.Plataforma.Comanda("15").Linhas.Skip(1).Select(l => l.IdProduto));
+                terminal.Digitar("1\r", "COMANDA:");
                 Assert.Contains("COMANDA BLOQUEADA", terminal.Digitar("15,1\r", "OPERADOR:"));
                 Assert.False(programa.Plataforma.Comanda("15").Aberta);
                 terminal.Digitar("1\r", "COMANDA:");
                 Assert.Contains("COMANDA BLOQUEADA", terminal.Digitar("15\r", "BLOQUEADA"));
+
+                // The terminal leaves at the prompt: its loop ends and the process falls back to idle.
+                terminal.Digitar("", "OPERADOR:");
+                terminal.Fechar();
+                Thread.Sleep(200);
+                TimeSpan processador = Process.GetCurrentProcess().TotalProcessorTime;
+                Thread.Sleep(1000);
+                Assert.True(Process.GetCurrentProcess().TotalProcessorTime - processador < TimeSpan.FromMilliseconds(500));
             }
             finally
             {
