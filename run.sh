@@ -7,7 +7,7 @@ cd "$(dirname "$0")"
 ROOT=$PWD
 export MONO_IOMAP=all DOTNET_CLI_TELEMETRY_OPTOUT=1 DOTNET_NOLOGO=1
 IMPRESSORA=/tmp/telmeno-impressora
-PACOTES="mono-complete libgdiplus xvfb xauth trayer x11-apps imagemagick cups cups-client cups-bsd socat ghostscript"
+PACOTES="mono-complete tzdata libgdiplus xvfb xauth trayer x11-apps imagemagick cups cups-client cups-bsd socat ghostscript"
 
 instalar() {
     local faltam=""
@@ -18,7 +18,8 @@ instalar() {
 }
 
 # A display (Xvfb when there is none), CUPS with the queues TERMICA (the printer stand-in on
-# 127.0.0.1:9100, keeping each job as a file in $IMPRESSORA) and DESLIGADA (no printer behind it).
+# 127.0.0.1:9100, keeping each job as a file in $IMPRESSORA), DESLIGADA (no printer behind it) and
+# REMOVIDA (the same printer, a queue the tests remove).
 servicos() {
     if [ -z "$DISPLAY" ]; then
         export DISPLAY=:99
@@ -28,6 +29,7 @@ servicos() {
     for i in $(seq 20); do lpstat -r >/dev/null 2>&1 && break; sleep 0.5; done
     lpstat -p TERMICA >/dev/null 2>&1 || lpadmin -p TERMICA -E -v socket://127.0.0.1:9100 -m raw 2>/dev/null
     lpstat -p DESLIGADA >/dev/null 2>&1 || lpadmin -p DESLIGADA -E -v socket://127.0.0.1:9109 -m raw 2>/dev/null
+    lpstat -p REMOVIDA >/dev/null 2>&1 || lpadmin -p REMOVIDA -E -v socket://127.0.0.1:9100 -m raw 2>/dev/null
     lpadmin -d TERMICA
     mkdir -p "$IMPRESSORA"
     pgrep -f "TCP-LISTEN:9100" >/dev/null || (socat TCP-LISTEN:9100,bind=127.0.0.1,reuseaddr,fork \
@@ -38,7 +40,8 @@ case "$1" in
 test)
     instalar
     servicos
-    dotnet test tests/TelmeNo.Tests
+    # the restaurant's time zone, so that times the platform sends in UTC are seen converted
+    TZ=America/Sao_Paulo dotnet test tests/TelmeNo.Tests
     ;;
 start)
     instalar

@@ -411,12 +411,13 @@ public class FuncoesComanda
 
         while (dr1.Read()) //CONSULTA COMANDAS COM TOTAL MAIOR QUE 0
         {
+            Total = 0;
             dr = db.ExecuteAndGetReader("SELECT COMANDAS.TERM,COMANDAS.DATA,COMANDAS.HORA,COMANDAS.OPER, OPERADORES.NOME, COMANDAS.COMANDA, COMANDAS.TOTAL, COMANDAS.CODIGO FROM OPERADORES INNER JOIN COMANDAS ON OPERADORES.OPERDOR = COMANDAS.OPER WHERE COMANDAS.CODIGO = " + dr1.GetValue(0)); //CONSULTA CÓDIGO DA COMANDA
 
             while (dr.Read())
             {
                 lstcom.Items.Add("COMANDA: " + dr.GetValue(5) + "    TERM: " + dr.GetValue(0)); //INSERI NA LISTBOX NUMERO DA COMANDA    
-                lstcom.Items.Add("DATA: " + Microsoft.VisualBasic.Strings.Format(dr.GetValue(1), "dd/MM/yyyy") + "   HORA: " + Microsoft.VisualBasic.Strings.Format(dr.GetValue(2), "hh:mm:ss")); //INSERI NA LISTBOX A DATA E A HORA DO PEDIDO
+                lstcom.Items.Add("DATA: " + Microsoft.VisualBasic.Strings.Format(dr.GetValue(1), "dd/MM/yyyy") + "   HORA: " + Microsoft.VisualBasic.Strings.Format(dr.GetValue(2), "HH:mm:ss")); //INSERI NA LISTBOX A DATA E A HORA DO PEDIDO
                 lstcom.Items.Add("OPER: " + dr.GetValue(3) + " - " + dr.GetValue(4)); //INSERI NO LISTBOX O CODIGO E O NOME DO USUARIO
                 Total = Convert.ToDouble(dr.GetValue(6)); //CONSULTA  O TOTAL DA COMANDA
             }

@@ -158,6 +158,8 @@ public class FuncoesDatabase
             Cmd.Connection = conn;
             Cmd.CommandText = strCmdTxt;
             Cmd.CommandType = CommandType.Text;
+            if (isTran)
+                Cmd.Transaction = trans;
 
             OleDbDataAdapter da = new OleDbDataAdapter(Cmd);
 
@@ -173,7 +175,9 @@ public class FuncoesDatabase
         }
         finally
         {
-            conn.Close();
+            // Inside a transaction the connection stays open until commit or rollback.
+            if (!isTran)
+                conn.Close();
         }
     }
     public OleDbDataReader ExecuteAndGetReader(string strCmdTxt)

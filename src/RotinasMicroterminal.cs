@@ -104,6 +104,7 @@ public class RotinasMicroterminal
                 break;
             }
         }
+        Microterminal.Close();
     }
 
     private void ServerSend(String sTx)
@@ -171,19 +172,19 @@ public class RotinasMicroterminal
                     FluxoPedido(Rotina);
                 }
                 
-                if (Rotina == 4)
+                else if (Rotina == 4)
                 {
                     ServerSend(",");
                 }
 
-                if (Rotina == 10)
+                else if (Rotina == 10)
                 {
                     Rotina = 8;
                     FluxoPedido(Rotina);
                 }
 
 
-                if (Rotina == 6)
+                else if (Rotina == 6)
                 {
                     Rotina = 3;
                     FluxoInicial(Rotina);
@@ -1016,7 +1017,8 @@ public class RotinasMicroterminal
 
                         ServerSend(microterminalVo.listaProdutos[indexLista].descricaoProduto);
                         ServerSend(cmd.PosicionaCursorLLCC(2, 1));
-                        ServerSend(microterminalVo.listaProdutos[indexLista + 1].descricaoProduto);
+                        if (indexLista + 1 < microterminalVo.listaProdutos.Count)
+                            ServerSend(microterminalVo.listaProdutos[indexLista + 1].descricaoProduto);
                     } else
                     {
                         indexLista = microterminalVo.listaProdutos.Count - 1;

@@ -37,8 +37,7 @@ namespace AldeVo
                 if (tipoComando.Equals("INTEGRACAO_PNM"))
                 {
                     IntegracaoPedidos integracao = new IntegracaoPedidos();
-                    integracao.BuscarPedidosTalvarex(quebraDeDados[1]);
-                    return "ok";
+                    return integracao.BuscarPedidosTalvarex(quebraDeDados[1]);
                 }
                 else if (tipoComando.Equals("INTEGRACAO_PNM_MESA"))
                 {
@@ -63,7 +62,9 @@ namespace AldeVo
                 else
                 {
                     string numeroSessao = quebraDeDados[quebraDeDados.Length - 1].Replace("\0", string.Empty);
-                    if (listaNumeroSessao.Contains(numeroSessao))
+                    bool duplicada;
+                    lock (listaNumeroSessao) duplicada = listaNumeroSessao.Contains(numeroSessao);
+                    if (duplicada)
                     {
                         var retornoDuplicado = "Requisição duplicada: " + numeroSessao;
                         Console.WriteLine(retornoDuplicado);
@@ -101,12 +102,16 @@ namespace AldeVo
                                 }
                                 Console.WriteLine("\n\n(GESTOR) 3 - Vai instanciar impressao dar .Printing() COM QRCODE: " + untilTeste);
                                 ImpressaoFactory impressao = new ImpressaoFactory(quebraDeDados[posicaoImpressao], stringName, quebraDeDados[posicaoUrlQrCode]);
-                                retorno = impressao.Printing();
-                                Console.WriteLine("\n\n(GESTOR) 4 - Retornou "+retorno+ " do impressao.Printing() COM QRCODE: " + untilTeste);
+                                retornoBase = impressao.Printing();
+                                Console.WriteLine("\n\n(GESTOR) 4 - Retornou "+retornoBase+ " do impressao.Printing() COM QRCODE: " + untilTeste);
+                                if (!retornoBase.Equals("ok"))
+                                {
+                                    retorno = retorno + retornoBase + ",";
+                                }
                             }
                             else if (quebraDeDados.Length > 1)
                             {
-                                string stringName = quebraDeDados.Length > 1 ? quebraDeDados[posicaoNomeImpressora] : "PADRAO";
+                                string stringName = quebraDeDados.Length > posicaoNomeImpressora ? quebraDeDados[posicaoNomeImpressora] : "PADRAO";
                                 string dataHora = System.DateTime.Now.ToString();
                                 var impressaoFicha = false;
                                 if (quebraDeDados[posicaoImpressao] != null && quebraDeDados[posicaoImpressao] != "")
@@ -163,7 +168,7 @@ namespace AldeVo
                                 primeiroLoop = false;
                             }
                         }
-                        listaNumeroSessao.Add(numeroSessao);
+                        lock (listaNumeroSessao) listaNumeroSessao.Add(numeroSessao);
                         if (retorno.Equals(""))
                         {
                             retorno = "ok";

@@ -64,9 +64,12 @@ namespace SatBrivaDor
                     string urlTemp2 = urlTemp.Replace("\0", string.Empty);
                     try
                     {
-                        Bitmap bmp1 = new Bitmap(qrcode.Encode(urlTemp2, System.Text.Encoding.UTF8));
-                        yPos += printFont.GetHeight(ev.Graphics);
-                        ev.Graphics.DrawImage(bmp1, 80, yPos, 130, 130);
+                        using (Bitmap codigoQr = qrcode.Encode(urlTemp2, System.Text.Encoding.UTF8))
+                        using (Bitmap bmp1 = new Bitmap(codigoQr))
+                        {
+                            yPos += printFont.GetHeight(ev.Graphics);
+                            ev.Graphics.DrawImage(bmp1, 80, yPos, 130, 130);
+                        }
                         yPos += 130;
                     }
                     catch (Exception ee)
@@ -88,9 +91,11 @@ namespace SatBrivaDor
                             Format = ZXing.BarcodeFormat.CODE_128,
                             Options = { PureBarcode = true }
                         };
-                        var barcodeBitmap = barcodeWriter.Write(barcode128Temp);
-                        yPos += printFont.GetHeight(ev.Graphics);
-                        ev.Graphics.DrawImage(barcodeBitmap, 8, yPos, 265, 45);
+                        using (var barcodeBitmap = barcodeWriter.Write(barcode128Temp))
+                        {
+                            yPos += printFont.GetHeight(ev.Graphics);
+                            ev.Graphics.DrawImage(barcodeBitmap, 8, yPos, 265, 45);
+                        }
                         yPos += 45;
                     }
                     catch (Exception ee)
@@ -248,9 +253,12 @@ namespace SatBrivaDor
                 string urlTemp2 = urlQrCode.Replace("\0", string.Empty);
                 try
                 {
-                    Bitmap bmp1 = new Bitmap(qrcode.Encode(urlTemp2, System.Text.Encoding.UTF8));
-                    yPos += printFont.GetHeight(ev.Graphics);
-                    ev.Graphics.DrawImage(bmp1, 70, yPos, 130, 130);
+                    using (Bitmap codigoQr = qrcode.Encode(urlTemp2, System.Text.Encoding.UTF8))
+                    using (Bitmap bmp1 = new Bitmap(codigoQr))
+                    {
+                        yPos += printFont.GetHeight(ev.Graphics);
+                        ev.Graphics.DrawImage(bmp1, 70, yPos, 130, 130);
+                    }
 
                     printFont = new Font(fonte, 8);
                     yPos += 137;
@@ -339,9 +347,11 @@ namespace SatBrivaDor
                                 return pd.PrinterSettings.PrinterName;
                             }
                         }
+                        return "ok";
                     }
                 }
-                return "ok";
+                // No queue of that name: nothing was printed.
+                return pd.PrinterSettings.PrinterName;
             }
             catch (InvalidPrinterException ip)
             {

@@ -12,6 +12,8 @@ namespace SatBrivaDor
             
         }
 
+        // One thread at a time, as they all share the writer and the file.
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
         public static void Logar(string textoLogar, bool zeraLog)
         {
             try

@@ -126,6 +126,8 @@ namespace SatBrivaDor
 
 
             string versao = Application.ProductVersion;
+            if (ApplicationDeployment.IsNetworkDeployed)
+                versao = ApplicationDeployment.CurrentDeployment.CurrentVersion.ToString(4);
             MenuItem menuItemVersao = new MenuItem("Versão: " + versao);
             MenuItem menuInformacoes = new MenuItem("Informações", ShowConfig);
             MenuItem menuLig = new MenuItem("Ativar log pedido", ActiveLogOrder);

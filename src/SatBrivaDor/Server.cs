@@ -56,8 +56,13 @@ namespace SatBrivaDor
                 TcpClient tcpClient = (TcpClient)client;
                 NetworkStream clientStream = tcpClient.GetStream();
                 byte[] message = new byte[tcpClient.ReceiveBufferSize];
-                clientStream.Read(message, 0, tcpClient.ReceiveBufferSize);
-                string dadosRecebido = Encoding.UTF8.GetString(message);
+                int lidos = 0;
+                // A message split across TCP segments is read until no more of it has arrived.
+                do
+                {
+                    lidos += clientStream.Read(message, lidos, message.Length - lidos);
+                } while (clientStream.DataAvailable && lidos < message.Length);
+                string dadosRecebido = Encoding.UTF8.GetString(message, 0, lidos);
 
                 string[] comandosRecebidos = dadosRecebido.Split(new string[] { "&&&" }, StringSplitOptions.None);
                 string[] novaImpressao = dadosRecebido.Split(new string[] { "|||" }, StringSplitOptions.None);
@@ -65,7 +70,9 @@ namespace SatBrivaDor
                 string numeroSessao = novaImpressao[novaImpressao.Length - 1].Replace("\0", string.Empty);                
 
                 //Proteção para requisições duplicadas
-                if (listaNumeroSessao.Contains(numeroSessao))
+                bool duplicada;
+                lock (listaNumeroSessao) duplicada = listaNumeroSessao.Contains(numeroSessao);
+                if (duplicada)
                 {
                     Console.WriteLine("Requisição duplicada: " + numeroSessao);
                     Log.Logar("Server - Requisição duplicada - " + numeroSessao);
@@ -85,7 +92,7 @@ namespace SatBrivaDor
                         }
                         else if (novaImpressao.Length > 1)
                         {
-                            string impressora = novaImpressao.Length > 2 ? novaImpressao[idxImpressora] : "PADRAO";
+                            string impressora = novaImpressao.Length > idxImpressora ? novaImpressao[idxImpressora] : "PADRAO";
                             ImpressaoFactory impressaoPedido = new ImpressaoFactory(novaImpressao[idxTipo], impressora);
                         }
 
@@ -99,7 +106,7 @@ namespace SatBrivaDor
                         }
                     }
 
-                    listaNumeroSessao.Add(numeroSessao);
+                    lock (listaNumeroSessao) listaNumeroSessao.Add(numeroSessao);
                 }
 
                 clientStream.Write(message, 0, message.Length);
@@ -110,6 +117,10 @@ namespace SatBrivaDor
                 Log.Logar("Server - ERRO Message: " + ex.Message);
                 Log.Logar("Server - ERRO InnerException: " + ex.InnerException);
                 Log.Logar("Server - ERRO StackTrace: " + ex.StackTrace);
+            }
+            finally
+            {
+                ((TcpClient)client).Close();
             }
         }
     }

@@ -204,7 +204,7 @@ namespace TelmeNo
             {
                 string cookieCli = "";
                 foreach (string c in cookies)
-                    cookieCli += c;
+                    cookieCli += (cookieCli == "" ? "" : "; ") + c.Split(';')[0];
 
                 this.cookies[response.ResponseUri] = cookieCli;
             }
@@ -221,7 +221,7 @@ namespace TelmeNo
             {
                 string cookieCli = "";
                 foreach (string c in cookies)
-                    cookieCli += c;
+                    cookieCli += (cookieCli == "" ? "" : "; ") + c.Split(';')[0];
 
                 this.cookies[response.ResponseUri] = cookieCli;
             }

@@ -33,6 +33,7 @@ namespace TelmeNo
                     spComunica.StopBits = StopBits.One;
                     spComunica.Handshake = Handshake.None;
 
+                    spComunica.DataReceived -= new SerialDataReceivedEventHandler(DataReceivedHandler);
                     spComunica.DataReceived += new SerialDataReceivedEventHandler(DataReceivedHandler);
                     Log.Logar("LOG BALANÇA - Vai tentar abrir conexão com a balança " + DateTime.Now.ToString() + " " + spComunica.IsOpen.ToString());
                     spComunica.Open();

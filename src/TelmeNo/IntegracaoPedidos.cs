@@ -12,19 +12,22 @@ namespace TelmeNo
     /// <summary>
     /// Writes orders from the ordering platform into the point-of-sale database. Delivery orders go
     /// through BuscarPedidosTalvarex and table orders through BuscarPedidosMesaTalvarex. Every
-    /// method after OpenDB uses the single sqlConn field, so the helpers only work while a
-    /// connection opened by their caller is held there.
+    /// method after OpenDB uses the single sqlConn field and its transaction sqlTrans, so the
+    /// helpers only work while a connection opened by their caller is held there. CloseDB commits;
+    /// closing the connection after a failure rolls back what was written.
     /// </summary>
     class IntegracaoPedidos
     {
         private SqlConnection sqlConn = null;
+        private SqlTransaction sqlTrans = null;
         private string codigoLoja = ConfigurationManager.AppSettings["codigoLoja"];
 
         /// <summary>
         /// Writes one delivery order in this sequence: customer, PedidosDelivery row, cash payment,
-        /// closed bill, then one Movimentação row per item and per complement.
+        /// closed bill, then one Movimentação row per item and per complement. Returns "ok", or the
+        /// error, and then none of the order's rows stay.
         /// </summary>
-        public void BuscarPedidosTalvarex(String jsonPedido)
+        public String BuscarPedidosTalvarex(String jsonPedido)
         {
             try
             {
@@ -70,7 +73,7 @@ namespace TelmeNo
 
                 Cliente cliente = BuscarClienteTChef(clienteObj, valorTaxa, dataPedido, pedidoJsonObj);
 
-                JObject tipoEntregaObj = (JObject)JsonConvert.DeserializeObject(validaIsNulsetValue(pedidoJsonObj["tipoEntrega"], null));
+                JObject tipoEntregaObj = (JObject)JsonConvert.DeserializeObject(validaIsNulsetValue(pedidoJsonObj["tipoEntrega"], ""));
                 // Type 3 is used when the order has no tipoEntrega.
                 int idTipoEntrega = 3;
                 if (tipoEntregaObj != null)
@@ -88,7 +91,7 @@ namespace TelmeNo
                 "([CodigoLoja],[Status],[NumeroPedido],[DataPedido])" +
                 "VALUES" +
                  "(@CodigoLoja, @Status, @NumeroPedido, @DataPedido)";
-                var sqlCommandTable1 = new SqlCommand(strinstruciToPedidosDelivery, sqlConn);
+                var sqlCommandTable1 = new SqlCommand(strinstruciToPedidosDelivery, sqlConn, sqlTrans);
                 sqlCommandTable1.Parameters.Add("@CodigoLoja", System.Data.SqlDbType.Int);
                 sqlCommandTable1.Parameters.Add("@Status", System.Data.SqlDbType.Int);
                 sqlCommandTable1.Parameters.Add("@NumeroPedido", System.Data.SqlDbType.BigInt);
@@ -106,7 +109,7 @@ namespace TelmeNo
                 "VALUES" +
                  "(@Codigo, @FormaPagamento, @NumPedido,@Valor, @SinalCaixaFechado, @Atendente,@EncontrouVinculo, @NumeroTerminal, @DataCaixa, @Data, @Sinal, @GravadoCaixa)";
 
-                var sqlCommandTable11 = new SqlCommand(strinstruciToPagamento, sqlConn);
+                var sqlCommandTable11 = new SqlCommand(strinstruciToPagamento, sqlConn, sqlTrans);
                 sqlCommandTable11.Parameters.Add("@Codigo", System.Data.SqlDbType.Int);
                 sqlCommandTable11.Parameters.Add("@FormaPagamento", System.Data.SqlDbType.NVarChar);
                 sqlCommandTable11.Parameters.Add("@NumPedido", System.Data.SqlDbType.BigInt);
@@ -143,7 +146,7 @@ namespace TelmeNo
       "@SemServiço,@Imprimir,@OperadorDesconto,@MotivoDesconto,@CódigoCliente,@LojaCliente,@ValidadorDesconto," +
       "@TaxaEntrega,@ObjectID,@ValorDescontoCombo,@ValorDescontoFidelidade,@ChaveVenda)";
 
-                var command = new SqlCommand(strinsFinalizarPedido, sqlConn);
+                var command = new SqlCommand(strinsFinalizarPedido, sqlConn, sqlTrans);
                 command.Parameters.Add("@NCupom", System.Data.SqlDbType.Int);
                 command.Parameters.Add("@Mesa", System.Data.SqlDbType.Float);
                 command.Parameters.Add("@DataHoraFechamento", System.Data.SqlDbType.DateTime);
@@ -312,13 +315,15 @@ namespace TelmeNo
                 }
 
                 CloseDB();
+                return "ok";
             }
             catch (Exception ex)
             {
-                // Errors are only logged and are not rethrown. Rows inserted before the failure
-                // are not removed here.
+                // Closing the connection rolls back the rows inserted before the failure.
+                if (sqlConn != null) sqlConn.Close();
                 string messageError = ex.InnerException != null ? ex.Message + " - " + ex.InnerException.Message : ex.Message;
                 Log.Logar("Erro ao gravar pedido: " + messageError);
+                return messageError;
             }
         }
 
@@ -335,103 +340,109 @@ namespace TelmeNo
             }
 
             OpenDB();
-
-            var pedidoJsonObj = (JObject)JsonConvert.DeserializeObject(jsonPedido);
-            JObject identificadorComandaObj = (JObject)JsonConvert.DeserializeObject(pedidoJsonObj["comanda"].ToString());
-            JArray pedidoProdutosArray = (JArray)JsonConvert.DeserializeObject(pedidoJsonObj["produtos"].ToString());
-
-            int numeroMesa = int.Parse(identificadorComandaObj["identificador"].ToString());
-            // dataHoraUsuarioInc is milliseconds since 1970-01-01. It is added without any
-            // time-zone conversion.
-            DateTime dataInc = new DateTime(1970, 1, 1).AddMilliseconds(double.Parse(identificadorComandaObj["dataHoraUsuarioInc"].ToString()));
-            int contador = 1;
-
-            foreach (var v in pedidoProdutosArray)
+            try
             {
-                JObject pedidoProdutoObj = (JObject)v;
+                var pedidoJsonObj = (JObject)JsonConvert.DeserializeObject(jsonPedido);
+                JObject identificadorComandaObj = (JObject)JsonConvert.DeserializeObject(pedidoJsonObj["comanda"].ToString());
+                JArray pedidoProdutosArray = (JArray)JsonConvert.DeserializeObject(pedidoJsonObj["produtos"].ToString());
 
-                JObject produtoObj = (JObject)JsonConvert.DeserializeObject(pedidoProdutoObj["produto"].ToString());
+                int numeroMesa = int.Parse(identificadorComandaObj["identificador"].ToString());
+                // dataHoraUsuarioInc is milliseconds since 1970-01-01 UTC, stored as local time.
+                DateTime dataInc = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc).AddMilliseconds(double.Parse(identificadorComandaObj["dataHoraUsuarioInc"].ToString())).ToLocalTime();
+                int contador = 1;
 
-                int idExterno = 0;
-                int codProdutoPai = 0;
-                int identificadorPedido = int.Parse(pedidoJsonObj["identificador"].ToString());
-                string nomeProduto = "";
-                string observacao = "";
-                double quantidade = 0;
-                double valorTotal = double.Parse(pedidoProdutoObj["valorTotal"].ToString());
-                double valorUnitario = double.Parse(pedidoProdutoObj["valorUnitario"].ToString());
-
-                // Complements take the numbers after contador, and the main product keeps contador
-                // itself. With identificador 12 and contador 1, two complements get 122 and 123
-                // and the product gets 121. The next product then starts at 4.
-                int contadorAux = contador + 1;
-
-                //Produtos Complementos
-                if (pedidoProdutoObj["listaComandaProdutoComplemento"] != null)
+                foreach (var v in pedidoProdutosArray)
                 {
-                    JArray complementosPedido = (JArray)JsonConvert.DeserializeObject(pedidoProdutoObj["listaComandaProdutoComplemento"].ToString());
+                    JObject pedidoProdutoObj = (JObject)v;
 
-                    foreach (var v1 in complementosPedido)
+                    JObject produtoObj = (JObject)JsonConvert.DeserializeObject(pedidoProdutoObj["produto"].ToString());
+
+                    int idExterno = 0;
+                    int codProdutoPai = 0;
+                    int identificadorPedido = int.Parse(pedidoJsonObj["identificador"].ToString());
+                    string nomeProduto = "";
+                    string observacao = "";
+                    double quantidade = 0;
+                    double valorTotal = double.Parse(pedidoProdutoObj["valorTotal"].ToString());
+                    double valorUnitario = double.Parse(pedidoProdutoObj["valorUnitario"].ToString());
+
+                    // Complements take the numbers after contador, and the main product keeps contador
+                    // itself. With identificador 12 and contador 1, two complements get 122 and 123
+                    // and the product gets 121. The next product then starts at 4.
+                    int contadorAux = contador + 1;
+
+                    //Produtos Complementos
+                    if (pedidoProdutoObj["listaComandaProdutoComplemento"] != null)
                     {
-                        JObject complementoObj = (JObject)v1;
-                        JObject produtoComplementoObj = (JObject)JsonConvert.DeserializeObject(complementoObj["produtoComplemento"].ToString());
-                        codProdutoPai = produtoComplementoObj["codProdutoPai"] != null ? int.Parse(produtoComplementoObj["codProdutoPai"].ToString()) : 0;
-                        observacao = produtoComplementoObj["observacao"] != null ? produtoComplementoObj["observacao"].ToString() : "";
+                        JArray complementosPedido = (JArray)JsonConvert.DeserializeObject(pedidoProdutoObj["listaComandaProdutoComplemento"].ToString());
 
-                        JObject produtoComplemenObj = (JObject)JsonConvert.DeserializeObject(produtoComplementoObj["produto"].ToString());
-                        idExterno = produtoComplemenObj["idExterno"] != null ? int.Parse(produtoComplemenObj["idExterno"].ToString()) : 0;
-
-                        JObject tipoProduto = (JObject)JsonConvert.DeserializeObject(validaIsNulsetValue(produtoComplemenObj["tipoProduto"], null));
-                        int idTipoProduto = 7;
-                        string prefixo = "";
-                        if (tipoProduto != null)
+                        foreach (var v1 in complementosPedido)
                         {
-                            idTipoProduto = int.Parse(tipoProduto["id"].ToString());
+                            JObject complementoObj = (JObject)v1;
+                            JObject produtoComplementoObj = (JObject)JsonConvert.DeserializeObject(complementoObj["produtoComplemento"].ToString());
+                            codProdutoPai = produtoComplementoObj["codProdutoPai"] != null ? int.Parse(produtoComplementoObj["codProdutoPai"].ToString()) : 0;
+                            observacao = produtoComplementoObj["observacao"] != null ? produtoComplementoObj["observacao"].ToString() : "";
 
-                            // The prefix sets how the line looks on the kitchen ticket: " * " for
-                            // type 7 and " - " for types 8 and 9. Any other type gets no prefix.
-                            // When tipoProduto is missing, no prefix is added.
-                            if (idTipoProduto == 7) //Sabor
+                            JObject produtoComplemenObj = (JObject)JsonConvert.DeserializeObject(produtoComplementoObj["produto"].ToString());
+                            idExterno = produtoComplemenObj["idExterno"] != null ? int.Parse(produtoComplemenObj["idExterno"].ToString()) : 0;
+
+                            JObject tipoProduto = (JObject)JsonConvert.DeserializeObject(validaIsNulsetValue(produtoComplemenObj["tipoProduto"], ""));
+                            int idTipoProduto = 7;
+                            string prefixo = "";
+                            if (tipoProduto != null)
                             {
-                                prefixo = " * ";
+                                idTipoProduto = int.Parse(tipoProduto["id"].ToString());
+
+                                // The prefix sets how the line looks on the kitchen ticket: " * " for
+                                // type 7 and " - " for types 8 and 9. Any other type gets no prefix.
+                                // When tipoProduto is missing, no prefix is added.
+                                if (idTipoProduto == 7) //Sabor
+                                {
+                                    prefixo = " * ";
+                                }
+                                else if (idTipoProduto == 8) //Adicionais
+                                {
+                                    prefixo = " - ";
+                                }
+                                else if (idTipoProduto == 9) //Bordas
+                                {
+                                    prefixo = " - ";
+                                }
                             }
-                            else if (idTipoProduto == 8) //Adicionais
-                            {
-                                prefixo = " - ";
-                            }
-                            else if (idTipoProduto == 9) //Bordas
-                            {
-                                prefixo = " - ";
-                            }
+
+                            nomeProduto = prefixo + produtoComplemenObj["descricao"].ToString();
+                            quantidade = double.Parse(complementoObj["quantidade"].ToString());
+                            // Each complement unit costs 0.01, so that much is moved off the product's
+                            // total and unit price. This keeps the table's sum equal to what the
+                            // platform charged.
+                            valorTotal -= 0.01 * quantidade;
+                            valorUnitario -= 0.01 * quantidade;
+
+                            // Complement row: unit price 0.01 and total 0.01 times its quantity. For
+                            // example, quantity 2 gives a total of 0.02.
+                            InsertProdutoMesa(nomeProduto, (0.01 * quantidade), 0.01, numeroMesa, quantidade, idExterno, codProdutoPai, observacao, int.Parse(identificadorPedido.ToString() + (contadorAux++).ToString()), dataInc);
                         }
-
-                        nomeProduto = prefixo + produtoComplemenObj["descricao"].ToString();
-                        quantidade = double.Parse(complementoObj["quantidade"].ToString());
-                        // Each complement unit costs 0.01, so that much is moved off the product's
-                        // total and unit price. This keeps the table's sum equal to what the
-                        // platform charged.
-                        valorTotal -= 0.01 * quantidade;
-                        valorUnitario -= 0.01 * quantidade;
-
-                        // Complement row: unit price 0.01 and total 0.01 times its quantity. For
-                        // example, quantity 2 gives a total of 0.02.
-                        InsertProdutoMesa(nomeProduto, (0.01 * quantidade), 0.01, numeroMesa, quantidade, idExterno, codProdutoPai, observacao, int.Parse(identificadorPedido.ToString() + (contadorAux++).ToString()), dataInc);
                     }
+
+                    idExterno = produtoObj["idExterno"] != null ? int.Parse(produtoObj["idExterno"].ToString()) : 0;
+                    codProdutoPai = produtoObj["codProdutoPai"] != null ? int.Parse(produtoObj["codProdutoPai"].ToString()) : 0;
+                    observacao = produtoObj["observacao"] != null ? produtoObj["observacao"].ToString() : "";
+
+                    nomeProduto = produtoObj["descricao"].ToString();
+                    quantidade = double.Parse(pedidoProdutoObj["quantidade"].ToString());
+
+                    InsertProdutoMesa(nomeProduto, valorTotal, valorUnitario, numeroMesa, quantidade, idExterno, codProdutoPai, observacao, int.Parse(identificadorPedido.ToString() + (contador).ToString()), dataInc);
+
+                    contador = contadorAux;
                 }
 
-                idExterno = produtoObj["idExterno"] != null ? int.Parse(produtoObj["idExterno"].ToString()) : 0;
-                codProdutoPai = produtoObj["codProdutoPai"] != null ? int.Parse(produtoObj["codProdutoPai"].ToString()) : 0;
-                observacao = produtoObj["observacao"] != null ? produtoObj["observacao"].ToString() : "";
-
-                nomeProduto = produtoObj["descricao"].ToString();
-                quantidade = double.Parse(pedidoProdutoObj["quantidade"].ToString());
-
-                InsertProdutoMesa(nomeProduto, valorTotal, valorUnitario, numeroMesa, quantidade, idExterno, codProdutoPai, observacao, int.Parse(identificadorPedido.ToString() + (contador).ToString()), dataInc);
-
-                contador = contadorAux;
+                CloseDB();
             }
-
-            CloseDB();
+            finally
+            {
+                // After a failure this rolls back the rows already inserted for this order.
+                sqlConn.Close();
+            }
         }
 
         /// <summary>
@@ -459,7 +470,7 @@ namespace TelmeNo
                 " @ContadorUnicoLoja,@PrecoVendaUtilizado,@PesoAgendado,@TransferidoParaCartao,@TaraBandeja,@CodigoKit,@ProdutoKit,@GuidKit,@VendidoEmConvenio," +
                 " @IndentificadoPelaDigital,@ImprimirImagemProducao,@NumeroPedidoAgendamento,@CodigoExternoPedidoReduzido,@IdClientePedidoIntegracao,@IdConfiguracaoIntegracaoiFood, @RetiradaBalcao)";
 
-            var cmdSql1 = new SqlCommand(strinstruciToMovimentoMesa, sqlConn);
+            var cmdSql1 = new SqlCommand(strinstruciToMovimentoMesa, sqlConn, sqlTrans);
             CultureInfo cultureInfo = new CultureInfo("pt-BR");
             string codigoTerminal = ConfigurationManager.AppSettings["codigoTerminal"];
             cmdSql1.Parameters.Add("@Mesa", System.Data.SqlDbType.Float);
@@ -611,7 +622,7 @@ namespace TelmeNo
             var produtoObjComp = (JObject)JsonConvert.DeserializeObject(objProdComplemento["produto"].ToString());
             float codProduto = float.Parse(validaIsNulsetValue(produtoObjComp["idExterno"], "000"));
 
-            JObject tipoProduto = (JObject)JsonConvert.DeserializeObject(validaIsNulsetValue(produtoObjComp["tipoProduto"], null));
+            JObject tipoProduto = (JObject)JsonConvert.DeserializeObject(validaIsNulsetValue(produtoObjComp["tipoProduto"], ""));
             int idTipoProduto = 7;
             string prefixo = "*";
             if (tipoProduto != null)
@@ -681,7 +692,7 @@ namespace TelmeNo
             // table-before-transfer columns of delivery rows.
             float numMesaOriginal = float.Parse(codigoTerminal) * -1;
 
-            var cmdSql = new SqlCommand(strInstruciToItensPedido, sqlConn);
+            var cmdSql = new SqlCommand(strInstruciToItensPedido, sqlConn, sqlTrans);
             cmdSql.Parameters.Add("@Mesa", System.Data.SqlDbType.Float);
             cmdSql.Parameters.Add("@CodProduto", System.Data.SqlDbType.Float);
             cmdSql.Parameters.Add("@NomeProduto", System.Data.SqlDbType.NVarChar);
@@ -801,7 +812,7 @@ namespace TelmeNo
             cmdSql.Parameters["@TaxaEntrega"].Value = valorTaxa;
             cmdSql.Parameters["@LojaCliente"].Value = codigoLoja;
             cmdSql.Parameters["@ImprimirItem"].Value = 1;
-            cmdSql.Parameters["@SubTotalItem"].Value = precoProd;
+            cmdSql.Parameters["@SubTotalItem"].Value = precoProd * quantidadeProd;
             cmdSql.Parameters["@Operador"].Value = "VENDEDOR";
             cmdSql.Parameters["@Observação"].Value = observacaoProduto;
             cmdSql.Parameters["@Período"].Value = 1;
@@ -881,26 +892,27 @@ namespace TelmeNo
         }
 
         /// <summary>
-        /// Each call replaces sqlConn with a new open connection.
+        /// Each call replaces sqlConn with a new open connection and begins its transaction.
         /// </summary>
         private void OpenDB()
         {
             var dataSourceName = ConfigurationManager.AppSettings["nomeConexaoTc"];
-            var constr = "Data Source=" + dataSourceName + ";Initial Catalog = MISTERCHEFNET;User ID=sa;Password=SENHA_BANCO_DADOS;Connection Timeout = 10;";
+            var constr = "Data Source=" + dataSourceName + ";Initial Catalog = MISTERCHEFNET;User ID=" + ConfigurationManager.AppSettings["usuarioConexaoTc"] + ";Password=" + ConfigurationManager.AppSettings["senhaConexaoTc"] + ";Connection Timeout = 10;";
 
             sqlConn = new SqlConnection(constr);
             sqlConn.Open();
+            sqlTrans = sqlConn.BeginTransaction();
         }
 
         private void CloseDB()
         {
+            sqlTrans.Commit();
             sqlConn.Close();
         }
 
         /// <summary>
         /// Finds the customer by phone number, or creates one with the next code for this store.
-        /// When an error occurs, it returns the customer as it stood at that point, which may have
-        /// no id or name.
+        /// An error is logged and thrown on, so no order is written without its customer.
         /// </summary>
         private Cliente BuscarClienteTChef(JObject clienteObj, double valorTaxa, DateTime dataCriacao, JObject pedidoJsonObj)
         {
@@ -933,7 +945,7 @@ namespace TelmeNo
                 {
                     // UPDLOCK holds the row with the highest code while this read runs, so the
                     // next code can be taken from it and used for the insert.
-                    SqlCommand sqlcommandMaxCode = new SqlCommand("SELECT MAX([Código Cliente]) AS CodSeq FROM [Clientes] WITH(UPDLOCK, ROWLOCK) WHERE [Loja] = @Loja", sqlConn);
+                    SqlCommand sqlcommandMaxCode = new SqlCommand("SELECT MAX([Código Cliente]) AS CodSeq FROM [Clientes] WITH(UPDLOCK, ROWLOCK) WHERE [Loja] = @Loja", sqlConn, sqlTrans);
                     sqlcommandMaxCode.Parameters.Add("@Loja", System.Data.SqlDbType.Int);
                     sqlcommandMaxCode.Parameters["@Loja"].Value = codigoLoja;
                     SqlDataReader sqlReadMaxCode = sqlcommandMaxCode.ExecuteReader();
@@ -963,7 +975,7 @@ namespace TelmeNo
                 "@Loja_28, @GUID_31, @Deletado_34, @ClienteEspecial_35, @Atualizado_42, @Novo_43, @Numero_53, @Complemento_54, @ContatoComercial_56, @TipoPessoa_62, @FidelidadeWeb_64, @CPFNota_65, @CpfNoCupomFiscalFidelidade_66, @IndicadorIE_68, @Local_69, @DataCriacao_70, " +
                 "@OperadorCriacao_71, @TaxaEntregaSelecao_77, @IdEmpresa_78, @IdOrigemEmpresa_79, @IBGEMunicipio, @IBGEUF)";
 
-                    var cmdSql0 = new SqlCommand(strinsTableCliTChef, sqlConn);
+                    var cmdSql0 = new SqlCommand(strinsTableCliTChef, sqlConn, sqlTrans);
                     cmdSql0.Parameters.Add("@Codigo_0", System.Data.SqlDbType.Int);
                     cmdSql0.Parameters.Add("@Nome_Cliente_1", System.Data.SqlDbType.NVarChar);
                     cmdSql0.Parameters.Add("@Operador_2", System.Data.SqlDbType.NVarChar);
@@ -1188,16 +1200,18 @@ namespace TelmeNo
                             ufStr = "SP";
                             break;
 
-                        // Only the accented spelling of this state is matched. Other spellings
-                        // fall through to the default.
                         case "TOCANTÍNS":
                             ufStr = "TO";
                             break;
 
+                        case "TOCANTINS":
+                            ufStr = "TO";
+                            break;
+
                         default:
-                            // Any state name not listed, including one already given as an
-                            // abbreviation like "SP", is stored as SP.
-                            ufStr = "SP";
+                            // A state already given as an abbreviation, like "RJ", is kept; any
+                            // other state name not listed is stored as SP.
+                            ufStr = ufStr.Length == 2 ? ufStr.ToUpper() : "SP";
                             break;
                     }
 
@@ -1266,8 +1280,10 @@ namespace TelmeNo
             }
             catch (Exception ex)
             {
+                if (sqlConn != null) sqlConn.Close();
                 string messageError = ex.InnerException != null ? ex.Message + " - " + ex.InnerException.Message : ex.Message;
                 Log.Logar("Erro ao gravar pedido: " + messageError);
+                throw;
             }
 
             return cliente;
@@ -1292,7 +1308,7 @@ namespace TelmeNo
             Cliente cliente = new Cliente();
             string ddd = "";
 
-            SqlCommand sqlCommandGetCliente = new SqlCommand("SELECT TOP 1 [Código Cliente],[Nome Cliente], [DDD], [Telefone] FROM [dbo].[Clientes] WHERE TELEFONE = @Telefone AND DELETADO = 0", sqlConn);
+            SqlCommand sqlCommandGetCliente = new SqlCommand("SELECT TOP 1 [Código Cliente],[Nome Cliente], [DDD], [Telefone] FROM [dbo].[Clientes] WHERE TELEFONE = @Telefone AND DELETADO = 0", sqlConn, sqlTrans);
             sqlCommandGetCliente.Parameters.Add("@Telefone", System.Data.SqlDbType.NVarChar);
             sqlCommandGetCliente.Parameters["@Telefone"].Value = telefoneClienteTalvarex;
 
@@ -1304,7 +1320,7 @@ namespace TelmeNo
                 ddd = telefoneClienteTalvarex.Substring(0, 2);
                 telefoneClienteTalvarex = telefoneClienteTalvarex.Substring(2, telefoneClienteTalvarex.Length - 2);
 
-                sqlCommandGetCliente = new SqlCommand("SELECT TOP 1 [Código Cliente],[Nome Cliente], [DDD], [Telefone] FROM [dbo].[Clientes] WHERE TELEFONE = @Telefone AND  DDD = @DDD AND DELETADO = 0", sqlConn);
+                sqlCommandGetCliente = new SqlCommand("SELECT TOP 1 [Código Cliente],[Nome Cliente], [DDD], [Telefone] FROM [dbo].[Clientes] WHERE TELEFONE = @Telefone AND  DDD = @DDD AND DELETADO = 0", sqlConn, sqlTrans);
                 sqlCommandGetCliente.Parameters.Add("@Telefone", System.Data.SqlDbType.NVarChar);
                 sqlCommandGetCliente.Parameters["@Telefone"].Value = telefoneClienteTalvarex;
                 sqlCommandGetCliente.Parameters.Add("@DDD", System.Data.SqlDbType.NVarChar);
@@ -1334,7 +1350,7 @@ namespace TelmeNo
         {
             int idIbgeMunicipio = 0;
 
-            SqlCommand sqlCommandIbgeMunicipio = new SqlCommand("SELECT TOP 1 [Codigo IBGE] FROM [dbo].[IBGE Municipio] WHERE [Municipio] = @obj", sqlConn);
+            SqlCommand sqlCommandIbgeMunicipio = new SqlCommand("SELECT TOP 1 [Codigo IBGE] FROM [dbo].[IBGE Municipio] WHERE [Municipio] = @obj", sqlConn, sqlTrans);
             sqlCommandIbgeMunicipio.Parameters.Add("@obj", System.Data.SqlDbType.NVarChar);
             sqlCommandIbgeMunicipio.Parameters["@obj"].Value = obj;
            
@@ -1357,7 +1373,7 @@ namespace TelmeNo
         {
             int idIbgeUF = 0;
 
-            SqlCommand sqlCommandIbgeMunicipio = new SqlCommand("SELECT TOP 1 [Codigo IBGE] FROM [dbo].[IBGE UF] WHERE [Sigla UF] = @obj", sqlConn);
+            SqlCommand sqlCommandIbgeMunicipio = new SqlCommand("SELECT TOP 1 [Codigo IBGE] FROM [dbo].[IBGE UF] WHERE [Sigla UF] = @obj", sqlConn, sqlTrans);
             sqlCommandIbgeMunicipio.Parameters.Add("@obj", System.Data.SqlDbType.NVarChar);
             sqlCommandIbgeMunicipio.Parameters["@obj"].Value = obj;
 

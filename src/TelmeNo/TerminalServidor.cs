@@ -75,9 +75,7 @@ namespace TelmeNo
 
                         string ItemIP;
 
-                        // This stores the address family, not the address, so every IPv4 client
-                        // maps to the same entry.
-                        ItemIP = Endereco.AddressFamily.ToString();
+                        ItemIP = ((IPEndPoint)Endereco).Address.ToString();
 
                         // Removes an existing entry and adds it again, which moves it to the end
                         // of the list.
@@ -104,10 +102,10 @@ namespace TelmeNo
                         }
                         return;
                     }
+                    continue;
                 }
 
-                // This runs after both the try and the catch, so it also runs when accept failed,
-                // using whatever is in Microterminal at that time.
+                // This runs only after an accept that succeeded.
                 Rotinas = new RotinasMicroterminal();
                 Rotinas.IniciarRotinas(Microterminal, Id);
             }

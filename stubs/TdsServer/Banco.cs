@@ -8,6 +8,7 @@ using System.Globalization;
 using System.IO;
 using System.Text;
 using System.Text.RegularExpressions;
+using System.Threading;
 
 namespace TdsServer
 {
@@ -22,7 +23,10 @@ namespace TdsServer
         public string ErroMensagem;   // not null when the statement failed
     }
 
-    /// <summary>The SQLite file, shared by every connection; one statement runs at a time.</summary>
+    /// <summary>
+    /// The SQLite file, shared by every connection; one statement runs at a time, and a connection
+    /// in a transaction keeps the file to itself until it commits or rolls back.
+    /// </summary>
     internal sealed class Banco : IDisposable
     {
         private readonly SQLiteConnection conexao;
@@ -45,6 +49,26 @@ namespace TdsServer
         public void Dispose()
         {
             lock (trava) conexao.Dispose();
+        }
+
+        /// <summary>Begins a transaction; the calling thread holds the file until Terminar.</summary>
+        public void Iniciar()
+        {
+            Monitor.Enter(trava);
+            using (var cmd = new SQLiteCommand("BEGIN", conexao)) cmd.ExecuteNonQuery();
+        }
+
+        /// <summary>Commits (confirmar) or rolls back the calling thread's transaction.</summary>
+        public void Terminar(bool confirmar)
+        {
+            try
+            {
+                using (var cmd = new SQLiteCommand(confirmar ? "COMMIT" : "ROLLBACK", conexao)) cmd.ExecuteNonQuery();
+            }
+            finally
+            {
+                Monitor.Exit(trava);
+            }
         }
 
         /// <summary>

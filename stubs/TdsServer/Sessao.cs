@@ -1,6 +1,7 @@
 // Stand-in for the POS SQL Server database, for this program's tests and runs: one TDS 7.x
 // connection, as much of the protocol as Mono's System.Data.SqlClient needs: PRELOGIN (no
-// encryption), LOGIN7, SQL batches and RPC sp_executesql, answered with result tokens.
+// encryption), LOGIN7, SQL batches, RPC sp_executesql and the transaction manager's begin, commit
+// and rollback, answered with result tokens.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -12,7 +13,7 @@ namespace TdsServer
     internal sealed class Sessao
     {
         // Packet types (first header byte).
-        private const byte SqlBatch = 0x01, Rpc = 0x03, Resposta = 0x04, Atencao = 0x06, Login7 = 0x10, PreLogin = 0x12;
+        private const byte SqlBatch = 0x01, Rpc = 0x03, Resposta = 0x04, Atencao = 0x06, Transacao = 0x0E, Login7 = 0x10, PreLogin = 0x12;
         // Packet status bits.
         private const byte FimDaMensagem = 0x01, ReiniciarConexao = 0x08, ReiniciarConexaoSemTransacao = 0x10;
         // DONE status bits.
@@ -24,6 +25,7 @@ namespace TdsServer
         private readonly Stream rede;
         private readonly Banco banco;
         private int tamanhoPacote = 4096;
+        private bool emTransacao;
 
         public Sessao(Stream rede, Banco banco)
         {
@@ -41,10 +43,11 @@ namespace TdsServer
                     var mensagem = LerMensagem(out tipo, out estado);
                     if (mensagem == null) return;
                     var saida = new Saida();
-                    // A pooled connection taken again asks for a reset in the packet header;
-                    // there is no session state to reset, only the acknowledgement to send.
+                    // A pooled connection taken again asks for a reset in the packet header: a
+                    // transaction left open is rolled back, then the acknowledgement is sent.
                     if ((estado & (ReiniciarConexao | ReiniciarConexaoSemTransacao)) != 0)
                     {
+                        if ((estado & ReiniciarConexao) != 0) Terminar(false);
                         saida.Byte(0xE3); saida.UShort(3); saida.Byte(18); saida.Byte(0); saida.Byte(0);
                     }
                     try
@@ -55,6 +58,7 @@ namespace TdsServer
                             case Login7: ResponderLogin(mensagem, saida); break;
                             case SqlBatch: ResponderLote(mensagem, saida); break;
                             case Rpc: ResponderRpc(mensagem, saida); break;
+                            case Transacao: ResponderTransacao(mensagem, saida); break;
                             case Atencao: Done(saida, 0xFD, DoneAtencao, 0, 0); break;
                             default: throw new NotSupportedException("TdsServer: packet type 0x" + tipo.ToString("X2") + " is not supported.");
                         }
@@ -71,6 +75,10 @@ namespace TdsServer
             catch (IOException) { }
             catch (ObjectDisposedException) { }
             catch (System.Net.Sockets.SocketException) { }
+            finally
+            {
+                Terminar(false);
+            }
         }
 
         // ---- packets ----
@@ -258,6 +266,38 @@ namespace TdsServer
             Done(s, 0xFF, (ushort)(DoneContagem | DoneMais), res.Comando, res.Contagem);
             s.Byte(0x79); s.Int(0);   // RETURNSTATUS 0
             Done(s, 0xFE, 0, 0xE0, 0);
+        }
+
+        /// <summary>
+        /// Transaction manager request 5 begins a transaction, 7 commits it and 8 rolls it back;
+        /// the reply tells the client its descriptor in an ENVCHANGE (8 begin, 9 commit, 10 rollback).
+        /// </summary>
+        private void ResponderTransacao(byte[] m, Saida s)
+        {
+            var r = new Leitor(m);
+            PularCabecalhos(r);
+            int pedido = r.UShort();
+            byte[] descritor = BitConverter.GetBytes(1L);
+            s.Byte(0xE3); s.UShort(1 + 1 + 8 + 1);
+            if (pedido == 5)
+            {
+                if (!emTransacao) banco.Iniciar();
+                emTransacao = true;
+                s.Byte(8); s.Byte(8); s.Bytes(descritor); s.Byte(0);
+            }
+            else
+            {
+                Terminar(pedido == 7);
+                s.Byte((byte)(pedido == 7 ? 9 : 10)); s.Byte(0); s.Byte(8); s.Bytes(descritor);
+            }
+            Done(s, 0xFD, 0, 0, 0);
+        }
+
+        private void Terminar(bool confirmar)
+        {
+            if (!emTransacao) return;
+            emTransacao = false;
+            banco.Terminar(confirmar);
         }
 
         /// <summary>TDS 7.2+ requests start with ALL_HEADERS: a total length, then the headers.</summary>

@@ -1,3 +1,4 @@
+using System.Data.SQLite;
 using System.IO;
 using System.Threading;
 using Xunit;
@@ -12,6 +13,12 @@ namespace TelmeNo.Tests
         {
             string pasta = Path.Combine(Path.GetTempPath(), "catraca-" + Path.GetRandomFileName());
             AcoesComandas.definirPasta(pasta);
+            // Another setting stored after the folder is not taken for it.
+            using (var conexao = new SQLiteConnection("Data Source=" + Path.Combine(Programa.Pasta, "db.sqlite")))
+            {
+                conexao.Open();
+                new SQLiteCommand("INSERT INTO CONFIGURACAO VALUES ('OUTRA_CONFIGURACAO', '" + Path.GetTempPath() + "')", conexao).ExecuteNonQuery();
+            }
 
             Assert.Contains("EVENTO=\"C\"", EnviarCatraca("41|||CriandoComanda", Path.Combine(pasta, "41.xml")));
             Assert.Contains("EVENTO=\"L\"", EnviarCatraca("42|||PagandoComanda", Path.Combine(pasta, "42.xml")));

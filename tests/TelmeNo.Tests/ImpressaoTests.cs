@@ -58,12 +58,18 @@ namespace TelmeNo.Tests
         }
 
         [Fact]
-        public void ImpressoraSemDispositivoENomeadaESeuTrabalhoCancelado()
+        public void ImpressoraQueFalhaOuNaoExisteENomeadaESeuTrabalhoCancelado()
         {
-            Assert.Equal("DESLIGADA,", Imprimir("|||teste|||DESLIGADA|||" + Sessao()));
+            string sessao = Sessao();
+            Assert.Equal("DESLIGADA,", Imprimir("|||teste|||DESLIGADA|||" + sessao + "&&&cozinha|||TERMICA|||https://exemplo.test/nota|||" + sessao));
 
             var lpstat = Process.Start(new ProcessStartInfo("lpstat", "-o DESLIGADA") { UseShellExecute = false, RedirectStandardOutput = true });
             Assert.Equal("", lpstat.StandardOutput.ReadToEnd());
+
+            // A queue removed while the program runs prints nothing: it is named too.
+            Assert.Equal("ok", Imprimir("|||teste|||REMOVIDA|||" + Sessao()));
+            Process.Start("lpadmin", "-x REMOVIDA").WaitForExit();
+            Assert.Equal("REMOVIDA,", Imprimir("|||teste|||REMOVIDA|||" + Sessao()));
         }
 
         [Fact]

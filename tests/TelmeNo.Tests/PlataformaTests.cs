@@ -100,6 +100,10 @@ namespace TelmeNo.Tests
                 Assert.Contains("EVENTO=\"C\"", File.ReadAllText(Path.Combine(pasta, "15.xml")));
 
                 terminal.Digitar("1\r", "COMANDA:");
+                // The tab's listing ("." after its number): "," adds to it, a second "," goes back to the tab.
+                terminal.Digitar("15.", "X-Burguer");
+                Assert.Contains("ADD PRODUTO:", terminal.Digitar(",", "ADD PRODUTO:"));
+                terminal.Digitar(",", "COMANDA:");
                 Assert.Contains("TOTAL DA COMANDA:\u001b[2;1H37,00", terminal.Digitar("15,3\r", "37,00"));
                 terminal.Digitar("\r1\r", "COMANDA:");
                 var linhas12 = programa.Plataforma.Comanda("12").Linhas.Select(l => l.IdProduto).ToList();

@@ -12,8 +12,8 @@ namespace TelmeNo.Sqlite {
         public DatabaseHelper() {
         }
         /// <summary>
-        /// Every call opens a new connection and overwrites the static field; earlier connections
-        /// are left open.
+        /// Every call opens a new connection and overwrites the static field; each caller disposes
+        /// the connection it got.
         /// </summary>
         static SQLiteConnection DbConnection() {
             String diretorio = RetornaDiretorio();
@@ -66,7 +66,8 @@ namespace TelmeNo.Sqlite {
         public static void CriarTabelaSqlite()
         {
             try {
-                using(SQLiteCommand cmd = DbConnection().CreateCommand()) {
+                using(SQLiteConnection conexao = DbConnection())
+                using(SQLiteCommand cmd = conexao.CreateCommand()) {
                     // No key or unique constraint, so the same NOME_CONFIGURACAO can be stored
                     // more than once.
                     cmd.CommandText = "CREATE TABLE IF NOT EXISTS CONFIGURACAO(NOME_CONFIGURACAO VARCHAR(50), VALOR VARCHAR(250))";
@@ -79,22 +80,23 @@ namespace TelmeNo.Sqlite {
         }
 
         /// <summary>
-        /// The nome argument is not used in the query; this returns VALOR of the last row read, or
-        /// "" when the table is empty.
+        /// VALOR of the last row stored under nome, or "" when there is none.
         /// </summary>
         public static string ObterConfiguracaoByNome(string nome) {
             String valor = "";
             try {
-                using(SQLiteCommand cmd = DbConnection().CreateCommand()) {
+                using(SQLiteConnection conexao = DbConnection())
+                using(SQLiteCommand cmd = conexao.CreateCommand()) {
 
-                    cmd.CommandText = "SELECT * FROM CONFIGURACAO";
+                    cmd.CommandText = "SELECT * FROM CONFIGURACAO WHERE NOME_CONFIGURACAO = @nomeConfiguracao";
+                    cmd.Parameters.AddWithValue("@nomeConfiguracao", nome);
                     cmd.CommandType = CommandType.Text;
 
-                    // The reader is not disposed here; it stays open with the connection.
-                    SQLiteDataReader sqLiteDataAdapter1 = cmd.ExecuteReader();
-                    if (sqLiteDataAdapter1.HasRows) {
-                        while (sqLiteDataAdapter1.Read()) {
-                            valor = sqLiteDataAdapter1["VALOR"].ToString();
+                    using(SQLiteDataReader sqLiteDataAdapter1 = cmd.ExecuteReader()) {
+                        if (sqLiteDataAdapter1.HasRows) {
+                            while (sqLiteDataAdapter1.Read()) {
+                                valor = sqLiteDataAdapter1["VALOR"].ToString();
+                            }
                         }
                     }
                     return valor;
@@ -111,7 +113,8 @@ namespace TelmeNo.Sqlite {
         /// </summary>
         public static void Salvar(ConfiguracaoVo configuracaoVo) {
             try {
-                using (SQLiteCommand cmd = DbConnection().CreateCommand()) {
+                using (SQLiteConnection conexao = DbConnection())
+                using (SQLiteCommand cmd = conexao.CreateCommand()) {
                     cmd.CommandText = "INSERT INTO CONFIGURACAO(NOME_CONFIGURACAO, VALOR) values (@nomeConfiguracao, @valor)";
                     cmd.Parameters.AddWithValue("@nomeConfiguracao", configuracaoVo.nomeConfiguracao);
                     cmd.Parameters.AddWithValue("@valor", configuracaoVo.valor);
@@ -126,7 +129,8 @@ namespace TelmeNo.Sqlite {
 
         public static void Deletar(ConfiguracaoVo configuracaoVo) {
             try {
-                using (SQLiteCommand sqlCmd = new SQLiteCommand(DbConnection())) {
+                using (SQLiteConnection conexao = DbConnection())
+                using (SQLiteCommand sqlCmd = new SQLiteCommand(conexao)) {
                     // Removes every row with this name, including duplicates.
                     sqlCmd.CommandText = "DELETE FROM CONFIGURACAO Where NOME_CONFIGURACAO=@nomeConfiguracao";
                     sqlCmd.Parameters.AddWithValue("@nomeConfiguracao", configuracaoVo.nomeConfiguracao);
