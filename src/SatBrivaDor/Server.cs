@@ -89,11 +89,13 @@ namespace SatBrivaDor
                         {
                             string impressora = novaImpressao[idxImpressora];
                             ImpressaoFactory impressaoPedido = new ImpressaoFactory(novaImpressao[idxTipo], impressora, novaImpressao[idxSessao]);
+                            impressaoPedido.Printing();
                         }
                         else if (novaImpressao.Length > 1)
                         {
-                            string impressora = novaImpressao.Length > idxImpressora ? novaImpressao[idxImpressora] : "PADRAO";
+                            string impressora = novaImpressao.Length > 2 ? novaImpressao[idxImpressora] : "PADRAO";
                             ImpressaoFactory impressaoPedido = new ImpressaoFactory(novaImpressao[idxTipo], impressora);
+                            impressaoPedido.Printing();
                         }
 
                         if (primeiraImpressao)
