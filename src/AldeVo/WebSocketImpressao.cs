@@ -2,7 +2,6 @@ using TelmeNo;
 using SatBrivaDor;
 using System;
 using System.Collections.Generic;
-using System.Runtime.ConstrainedExecution;
 using WebSocketSharp;
 using WebSocketSharp.Server;
 
@@ -21,11 +20,11 @@ namespace AldeVo
         {
             try
             {
-                string untilTeste = null;
+                string trechoComanda = null;
                 if (dadosImpressoes != null && dadosImpressoes != "" && dadosImpressoes.Length > 0 && dadosImpressoes.IndexOf("COMANDA") > 0)
                 {
-                    untilTeste = dadosImpressoes.Substring(dadosImpressoes.IndexOf("COMANDA"), Math.Min(dadosImpressoes.IndexOf("COMANDA") + 1, dadosImpressoes.Length - dadosImpressoes.IndexOf("COMANDA")));
-                    Console.WriteLine("\n\n(GESTOR) 2 - Entrou no PRINT do WebSocketImpressao: "+ untilTeste);
+                    trechoComanda = dadosImpressoes.Substring(dadosImpressoes.IndexOf("COMANDA"), Math.Min(dadosImpressoes.IndexOf("COMANDA") + 1, dadosImpressoes.Length - dadosImpressoes.IndexOf("COMANDA")));
+                    Console.WriteLine("\n\n(GESTOR) 2 - Entrou no PRINT do WebSocketImpressao: "+ trechoComanda);
                 }
                 string[] impressoes = dadosImpressoes.Split(new string[] { "&&&" }, StringSplitOptions.None);
 
@@ -81,9 +80,9 @@ namespace AldeVo
                             quebraDeDados = i.Split(new string[] { "|||" }, StringSplitOptions.None);
                             if (quebraDeDados.Length > posicaoNumeroSessao)
                             {
-                                string stringName = quebraDeDados[posicaoNomeImpressora];
+                                string nomeImpressora = quebraDeDados[posicaoNomeImpressora];
                                 string dataHora = System.DateTime.Now.ToString();
-                                SatBrivaDor.Log.Logar("Imprimindo - " + dataHora + " - " + stringName + " QrCode ");
+                                SatBrivaDor.Log.Logar("Imprimindo - " + dataHora + " - " + nomeImpressora + " QrCode ");
                                 if (LogPedido.Ativo == true)
                                 {
                                     string dados =  quebraDeDados.Length > 2 ? quebraDeDados[posicaoImpressao] : "inválidos";
@@ -100,10 +99,10 @@ namespace AldeVo
                                         SatBrivaDor.Log.Logar(" ");
                                     }
                                 }
-                                Console.WriteLine("\n\n(GESTOR) 3 - Vai instanciar impressao dar .Printing() COM QRCODE: " + untilTeste);
-                                ImpressaoFactory impressao = new ImpressaoFactory(quebraDeDados[posicaoImpressao], stringName, quebraDeDados[posicaoUrlQrCode]);
+                                Console.WriteLine("\n\n(GESTOR) 3 - Vai instanciar impressao dar .Printing() COM QRCODE: " + trechoComanda);
+                                ImpressaoFactory impressao = new ImpressaoFactory(quebraDeDados[posicaoImpressao], nomeImpressora, quebraDeDados[posicaoUrlQrCode]);
                                 retornoBase = impressao.Printing();
-                                Console.WriteLine("\n\n(GESTOR) 4 - Retornou "+retornoBase+ " do impressao.Printing() COM QRCODE: " + untilTeste);
+                                Console.WriteLine("\n\n(GESTOR) 4 - Retornou "+retornoBase+ " do impressao.Printing() COM QRCODE: " + trechoComanda);
                                 if (!retornoBase.Equals("ok"))
                                 {
                                     retorno = retorno + retornoBase + ",";
@@ -111,7 +110,7 @@ namespace AldeVo
                             }
                             else if (quebraDeDados.Length > 1)
                             {
-                                string stringName = quebraDeDados.Length > posicaoNomeImpressora ? quebraDeDados[posicaoNomeImpressora] : "PADRAO";
+                                string nomeImpressora = quebraDeDados.Length > posicaoNomeImpressora ? quebraDeDados[posicaoNomeImpressora] : "PADRAO";
                                 string dataHora = System.DateTime.Now.ToString();
                                 var impressaoFicha = false;
                                 if (quebraDeDados[posicaoImpressao] != null && quebraDeDados[posicaoImpressao] != "")
@@ -123,7 +122,7 @@ namespace AldeVo
                                     }
                                 }
                                 
-                                SatBrivaDor.Log.Logar("Imprimindo - " + dataHora + " - " + stringName + " ");
+                                SatBrivaDor.Log.Logar("Imprimindo - " + dataHora + " - " + nomeImpressora + " ");
                                 if (LogPedido.Ativo == true)
                                 {
                                     string dados = quebraDeDados.Length > 2 ? quebraDeDados[posicaoImpressao] : "inválidos";
@@ -140,20 +139,20 @@ namespace AldeVo
                                         SatBrivaDor.Log.Logar(" ");
                                     }
                                 }
-                                Console.WriteLine("\n\n(GESTOR) 3 - Vai instanciar impressao dar .Printing() SEM QRCODE: " + untilTeste);
+                                Console.WriteLine("\n\n(GESTOR) 3 - Vai instanciar impressao dar .Printing() SEM QRCODE: " + trechoComanda);
                                 ImpressaoFactory impressao = null;
-                                if (impressaoFicha == false || impressaoFicha == null)
+                                if (!impressaoFicha)
                                 {
-                                    impressao = new ImpressaoFactory(quebraDeDados[posicaoImpressao], stringName);
+                                    impressao = new ImpressaoFactory(quebraDeDados[posicaoImpressao], nomeImpressora);
                                 }
                                 else
                                 {
-                                    impressao = new ImpressaoFactory(quebraDeDados[posicaoImpressao], stringName, true);
+                                    impressao = new ImpressaoFactory(quebraDeDados[posicaoImpressao], nomeImpressora, true);
                                 }
                                 
                                 retornoBase = impressao.Printing();
                                 impressaoFicha = false;
-                                Console.WriteLine("\n\n(GESTOR) 4 - Retornou " + retorno + " do impressao.Printing() SEM QRCODE: " + untilTeste);
+                                Console.WriteLine("\n\n(GESTOR) 4 - Retornou " + retorno + " do impressao.Printing() SEM QRCODE: " + trechoComanda);
                                 if (!retornoBase.Equals("ok"))
                                 {
                                     retorno = retorno + retornoBase + ",";

@@ -17,7 +17,6 @@ namespace SatBrivaDor
         private String strPrint;
         private String printName;
         private String urlQrCode;
-        private String useAttributesResponse;
         private Boolean impressaoFicha;
 
         public ImpressaoFactory(String print, String printName)
@@ -43,13 +42,10 @@ namespace SatBrivaDor
         private void Pd_PrintPage(object sender, PrintPageEventArgs ev)
         {
             String fonte = "Arial";
-            float linesPerPage = 0;
             float yPos = 0;
-
-            yPos = linesPerPage;
-            StringFormat drawFormat1 = new StringFormat();
+            StringFormat drawFormat = new StringFormat();
             float[] tabs = { 150, 100, 100, 100 };
-            drawFormat1.SetTabStops(0, tabs);
+            drawFormat.SetTabStops(0, tabs);
             String[] texto = strPrint.Split(new string[] { "\n" }, StringSplitOptions.None);
             foreach (string text in texto)
             {
@@ -198,20 +194,20 @@ namespace SatBrivaDor
 
                     if (msg.Length > max && (!msg.StartsWith("------") && !msg.StartsWith("______") && !msg.StartsWith("<no-max-length>")))
                     {                       
-                        ev.Graphics.DrawString(msg.Substring(0, max), printFont, Brushes.Black, 0, yPos, drawFormat1);
+                        ev.Graphics.DrawString(msg.Substring(0, max), printFont, Brushes.Black, 0, yPos, drawFormat);
                         yPos += printFont.GetHeight(ev.Graphics);
 
                         while (!(msg.Length - max < max))
                         {
                             msg = msg.Substring(max, msg.Length - max);
-                            ev.Graphics.DrawString(msg.Substring(0, max), printFont, Brushes.Black, 0, yPos, drawFormat1);
+                            ev.Graphics.DrawString(msg.Substring(0, max), printFont, Brushes.Black, 0, yPos, drawFormat);
                             yPos += printFont.GetHeight(ev.Graphics);
                         }
 
                         if (msg.Length - max < max)
                         {
                             msg = msg.Substring(max, msg.Length - max);
-                            ev.Graphics.DrawString(msg.Substring(0, msg.Length), printFont, Brushes.Black, 0, yPos, drawFormat1);
+                            ev.Graphics.DrawString(msg, printFont, Brushes.Black, 0, yPos, drawFormat);
                             yPos += printFont.GetHeight(ev.Graphics);
                         }                        
                     }
@@ -228,15 +224,15 @@ namespace SatBrivaDor
                             var linha = linhaQuebrada[0];
                             var parteDestaque = linhaQuebrada[1];
                             
-                            ev.Graphics.DrawString(linha, printFont, Brushes.Black, 0, yPos + 7, drawFormat1);
+                            ev.Graphics.DrawString(linha, printFont, Brushes.Black, 0, yPos + 7, drawFormat);
                             var distanciaDestaque = (linha.Length * 7.8f);
                             printFont = new Font(fonte, 16, FontStyle.Bold);
-                            ev.Graphics.DrawString(parteDestaque, printFont, Brushes.Black, distanciaDestaque, yPos, drawFormat1);
+                            ev.Graphics.DrawString(parteDestaque, printFont, Brushes.Black, distanciaDestaque, yPos, drawFormat);
                             yPos += printFont.GetHeight(ev.Graphics);
                         }
                         else
                         {
-                            ev.Graphics.DrawString(msg, printFont, Brushes.Black, 0, yPos, drawFormat1);
+                            ev.Graphics.DrawString(msg, printFont, Brushes.Black, 0, yPos, drawFormat);
                             yPos += printFont.GetHeight(ev.Graphics);
                         }
                         
@@ -262,11 +258,11 @@ namespace SatBrivaDor
 
                     printFont = new Font(fonte, 8);
                     yPos += 137;
-                    ev.Graphics.DrawString("_____________________________________________", printFont, Brushes.Black, 0, yPos, drawFormat1);
+                    ev.Graphics.DrawString("_____________________________________________", printFont, Brushes.Black, 0, yPos, drawFormat);
                     yPos += printFont.GetHeight(ev.Graphics);
 
                     printFont = new Font(fonte, 10);
-                    ev.Graphics.DrawString("              www.fornecedor.example", printFont, Brushes.Black, 0, yPos, drawFormat1);
+                    ev.Graphics.DrawString("              www.fornecedor.example", printFont, Brushes.Black, 0, yPos, drawFormat);
                     yPos += printFont.GetHeight(ev.Graphics);
                 }
                 catch (Exception ee)
@@ -317,7 +313,7 @@ namespace SatBrivaDor
                             LocalPrintServer ps = new LocalPrintServer();
                             PrintQueue queue = null;
                             var temErrosNoSpooler = false;
-                            if (impressaoFicha == false || impressaoFicha == null)
+                            if (!impressaoFicha)
                             {
                                 for (int i = 0; i < 10; i++)
                                 {

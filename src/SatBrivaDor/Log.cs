@@ -25,7 +25,7 @@ namespace SatBrivaDor
                 {
                     if (!System.IO.Directory.Exists(pathPasta))
                     {
-                        System.IO.DirectoryInfo di = System.IO.Directory.CreateDirectory(pathPasta);
+                        System.IO.Directory.CreateDirectory(pathPasta);
                     }
                     
                     writer = new System.IO.StreamWriter(path);

@@ -79,32 +79,32 @@ namespace SatBrivaDor
                 }
                 else
                 {
-                    int idxTipo = 1, idxImpressora = 2, idxSessao = 3, maxSizeTipo = 4;
+                    int idxTexto = 1, idxImpressora = 2, idxUrlQrCode = 3, idxSessao = 4;
                     bool primeiraImpressao = true;
                     foreach (var c in comandosRecebidos)
                     {
                         novaImpressao = c.Split(new string[] { "|||" }, StringSplitOptions.None);
 
-                        if (novaImpressao.Length > maxSizeTipo)
+                        if (novaImpressao.Length > idxSessao)
                         {
                             string impressora = novaImpressao[idxImpressora];
-                            ImpressaoFactory impressaoPedido = new ImpressaoFactory(novaImpressao[idxTipo], impressora, novaImpressao[idxSessao]);
+                            ImpressaoFactory impressaoPedido = new ImpressaoFactory(novaImpressao[idxTexto], impressora, novaImpressao[idxUrlQrCode]);
                             impressaoPedido.Printing();
                         }
                         else if (novaImpressao.Length > 1)
                         {
                             string impressora = novaImpressao.Length > 2 ? novaImpressao[idxImpressora] : "PADRAO";
-                            ImpressaoFactory impressaoPedido = new ImpressaoFactory(novaImpressao[idxTipo], impressora);
+                            ImpressaoFactory impressaoPedido = new ImpressaoFactory(novaImpressao[idxTexto], impressora);
                             impressaoPedido.Printing();
                         }
 
                         if (primeiraImpressao)
                         {
                             primeiraImpressao = false;
-                            idxTipo = 0;
+                            idxTexto = 0;
                             idxImpressora = 1;
-                            idxSessao = 2;
-                            maxSizeTipo = 3;
+                            idxUrlQrCode = 2;
+                            idxSessao = 3;
                         }
                     }
 
