@@ -23,7 +23,6 @@ public class RequestTALVAREX
                 }
             }
 
-            var httpClient = new System.Net.Http.HttpClient();
 
             System.Net.HttpWebRequest httpWebRequest = (System.Net.HttpWebRequest)System.Net.WebRequest.Create(url + "MicroterminalComandas/comandoMicroterminal");
 
@@ -81,7 +80,6 @@ public class RequestTALVAREX
         UsuarioVo usuario = null;
         try
         {
-            var httpClient = new System.Net.Http.HttpClient();
 
             System.Net.HttpWebRequest httpWebRequest = (System.Net.HttpWebRequest)System.Net.WebRequest.Create(url + "Usuario/login");
 
@@ -130,7 +128,6 @@ public class RequestTALVAREX
                 int valor = random.Next();
 
                 Log.Logar("RequestTALVAREX - Vai enviar requisicao pedidos nao impressos ");
-                var httpClient = new System.Net.Http.HttpClient();
 
                 System.Net.HttpWebRequest httpWebRequest = (System.Net.HttpWebRequest)System.Net.WebRequest.Create(url + "Impressao/listarPedidosNaoImpressosAppImpressao");
 
@@ -170,47 +167,47 @@ public class RequestTALVAREX
                             foreach (TelaGestorImpressaoVo pedidoImpressao in listaImpressao)
                             {
 
-                                string auxPedido = null;
+                                string trechoComanda = null;
 
                                 if (pedidoImpressao != null && pedidoImpressao.stringImpressao != null
                                 && pedidoImpressao.stringImpressao != "" && pedidoImpressao.stringImpressao.Length > 0
                                 && pedidoImpressao.stringImpressao.IndexOf("COMANDA") > 0)
                                 {
                                     int inicioComanda = pedidoImpressao.stringImpressao.IndexOf("COMANDA");
-                                    auxPedido = pedidoImpressao.stringImpressao.Substring(inicioComanda, Math.Min(inicioComanda + 1, pedidoImpressao.stringImpressao.Length - inicioComanda));
-                                    Console.WriteLine("\n\n(GESTOR) 1 - Esta no FOR da comanda: " + auxPedido);
+                                    trechoComanda = pedidoImpressao.stringImpressao.Substring(inicioComanda, Math.Min(inicioComanda + 1, pedidoImpressao.stringImpressao.Length - inicioComanda));
+                                    Console.WriteLine("\n\n(GESTOR) 1 - Esta no FOR da comanda: " + trechoComanda);
                                 }
 
-                                WebSocketImpressao webSocIm = new WebSocketImpressao();
-                                string MSGRetornoPrintAll = webSocIm.Print(pedidoImpressao.stringImpressao);
-                                Console.WriteLine("\n\n(GESTOR) 1 - Ja mandou o Print, esta no Sleep: " + auxPedido);
+                                WebSocketImpressao webSocketImpressao = new WebSocketImpressao();
+                                string retornoImpressao = webSocketImpressao.Print(pedidoImpressao.stringImpressao);
+                                Console.WriteLine("\n\n(GESTOR) 1 - Ja mandou o Print, esta no Sleep: " + trechoComanda);
                                 System.Threading.Thread.Sleep(5000);
-                                Console.WriteLine("\n\n(GESTOR) 1 - Ja mandou o Print, PASSOU DO Sleep: " + auxPedido);
-                                Console.WriteLine("\n\n(GESTOR) 5 - Retornou MSGRetorno " + MSGRetornoPrintAll + " do wsImpressao.Print() " + auxPedido); 
+                                Console.WriteLine("\n\n(GESTOR) 1 - Ja mandou o Print, PASSOU DO Sleep: " + trechoComanda);
+                                Console.WriteLine("\n\n(GESTOR) 5 - Retornou MSGRetorno " + retornoImpressao + " do wsImpressao.Print() " + trechoComanda); 
                                 if (pedidoImpressao != null
                                     && !pedidoImpressao.impressaoMotoboy)
                                 {
 
-                                    if (MSGRetornoPrintAll != null && MSGRetornoPrintAll != "ok")
+                                    if (retornoImpressao != null && retornoImpressao != "ok")
                                     {
-                                        Console.WriteLine("ERRO: " + MSGRetornoPrintAll);
+                                        Console.WriteLine("ERRO: " + retornoImpressao);
                                         if (pedidoImpressao != null && pedidoImpressao.comandaPedidoVo != null && pedidoImpressao.tipo == "COMANDA")
                                         {
                                             pedidoImpressao.comandaPedidoVo.pedidoImpresso = false;
-                                            pedidoImpressao.comandaPedidoVo.impressorasErro = MSGRetornoPrintAll;
+                                            pedidoImpressao.comandaPedidoVo.impressorasErro = retornoImpressao;
                                             atualizaComandaPedidoImpresso(pedidoImpressao);
                                         }
                                         else if (pedidoImpressao != null && pedidoImpressao.pedidoDelivery != null && pedidoImpressao.tipo == "DELIVERY")
                                         {
                                             pedidoImpressao.pedidoDelivery.pedidoImpresso = false;
-                                            pedidoImpressao.pedidoDelivery.impressorasErro = MSGRetornoPrintAll;
+                                            pedidoImpressao.pedidoDelivery.impressorasErro = retornoImpressao;
                                             atualizaDeliveryPedidoImpresso(pedidoImpressao);
                                         }
                                     }
                                     else
                                     {
 
-                                        Console.WriteLine("SUCESSO: " + MSGRetornoPrintAll);
+                                        Console.WriteLine("SUCESSO: " + retornoImpressao);
                                         if (pedidoImpressao != null && pedidoImpressao.comandaPedidoVo != null && pedidoImpressao.tipo == "COMANDA")
                                         {
                                             pedidoImpressao.comandaPedidoVo.pedidoImpresso = true;
@@ -324,9 +321,6 @@ public class RequestTALVAREX
 
         try
         {
-            UsuarioVo usuario = Configuration.usuarioLogado;
-            var httpClient = new System.Net.Http.HttpClient();
-
             System.Net.HttpWebRequest httpWebRequest = (System.Net.HttpWebRequest)System.Net.WebRequest.Create(url + "Comanda/atualizaPedidoImpresso");
 
             httpWebRequest.ContentType = "application/json; charset=UTF-8";
@@ -448,134 +442,96 @@ public class FuncoesMicroterminal
 
     public string CursorHome()
     {
-        string CursorHome = null;
-        CursorHome = Microsoft.VisualBasic.CompilerServices.Conversions.ToString((char)27) + "[H"; //posiciona cursor no início do display
-        return CursorHome;
+        return "\u001b[H"; //posiciona cursor no início do display
     }
 
     public string ApagaTela()
     {
-        string APagaTela = null;
-        APagaTela = Microsoft.VisualBasic.CompilerServices.Conversions.ToString((char)27) + "[H" + Microsoft.VisualBasic.CompilerServices.Conversions.ToString((char)27) + "[J"; //apaga display
-        return APagaTela;
+        return "\u001b[H\u001b[J"; //apaga display
     }
 
     public string ApagaLinha()
     {
-        string ApagaLinha = null;
-        ApagaLinha = Microsoft.VisualBasic.CompilerServices.Conversions.ToString((char)27) + "[K"; //apaga linha
-        return ApagaLinha;
+        return "\u001b[K"; //apaga linha
     }
 
     public string CursorLinhaCima()
     {
-        string CursorLinha = null;
-        CursorLinha = Microsoft.VisualBasic.CompilerServices.Conversions.ToString((char)27) + Microsoft.VisualBasic.CompilerServices.Conversions.ToString((char)91) + Microsoft.VisualBasic.CompilerServices.Conversions.ToString((char)65); //Desloca para cima uma linha       
-        return CursorLinha;
+        return "\u001b[A"; //Desloca para cima uma linha       
     }
 
     public string CursorDeslocaDireita()
     {
-        string DeslocaDireita = null;
-        DeslocaDireita = Microsoft.VisualBasic.CompilerServices.Conversions.ToString((char)27) + Microsoft.VisualBasic.CompilerServices.Conversions.ToString((char)91) + Microsoft.VisualBasic.CompilerServices.Conversions.ToString((char)77); //desloca o grafico para a direita
-        return DeslocaDireita;
+        return "\u001b[M"; //desloca o grafico para a direita
     }
 
     public string Backspace()
     {
-        string Backspace = null;
-        Backspace = Microsoft.VisualBasic.CompilerServices.Conversions.ToString((char)8); //usado para apagar alguns caracteres como: DL DC caracteres de código de barras
-        return Backspace;
+        return "\b"; //usado para apagar alguns caracteres como: DL DC caracteres de código de barras
     }
 
     public string LineFeed()
     {
-        string LinheFeed = null;
-        LinheFeed = Microsoft.VisualBasic.CompilerServices.Conversions.ToString((char)94) + Microsoft.VisualBasic.CompilerServices.Conversions.ToString((char)74); //Quebra linha para queima dos firmwares mais antigos 
-        return LinheFeed;
+        return "^J"; //Quebra linha para queima dos firmwares mais antigos 
     }
 
     public string DesabilitaImpressaoSimultanea()
     {
-        string DesabilitaImpressaoSimultanea = null;
-
-        return DesabilitaImpressaoSimultanea;
+        return null;
     }
 
     public string HabilitaImpressaoSimultanea()
     {
-        string HabilitaImpressaoSimultanea = null;
-
-        return HabilitaImpressaoSimultanea;
+        return null;
     }
 
     public string SelecionaImpressoraDefaultSerial()
     {
-        string SelecionaImpressoraDefaultSerial = null;
-
-        return SelecionaImpressoraDefaultSerial;
+        return null;
     }
 
     public string SelecionaImpressoraDefaultParalela()
     {
-        string SelecionaImpressoraDefaultParalela = null;
-
-        return SelecionaImpressoraDefaultParalela;
+        return null;
     }
 
     public string SelecionaImpressoraDefaultAcionamento()
     {
-        string SelecionaImpressoraDefaultAcionamento = null;
-
-        return SelecionaImpressoraDefaultAcionamento;
+        return null;
     }
 
     public string SelecionaImpressoraDefaultSerial0(int opcional)
     {
-        string SelecionaImpressoraDefaultSerial0 = null;
-
-        return SelecionaImpressoraDefaultSerial0;
+        return null;
     }
 
     public string PosicionaCursorLLCC(int tlinha, int tcoluna)
     {
-        string PosicionaCursorLLCC = null;
-        PosicionaCursorLLCC = Convert.ToString("" + (char)(27) + "[" + tlinha + ";" + tcoluna + "H"); //Posiciona o cursor LL = Linha, CC = Coluna
-        return PosicionaCursorLLCC;
+        return "\u001b[" + tlinha + ";" + tcoluna + "H"; //Posiciona o cursor LL = Linha, CC = Coluna
     }
 
     public string SelecionaPortaImpressaoAcionamento()
     {
-        string SelecionaPortaImpressaoAcionamento = null;
-
-        return SelecionaPortaImpressaoAcionamento;
+        return null;
     }
 
     public string AbrirPortaImpressão()
     {
-        string AbrirPortaImpressão = null;
-
-        return AbrirPortaImpressão;
+        return null;
     }
 
     public string FecharPortaImpressão()
     {
-        string FecharPortaImpressão = null;
-
-        return FecharPortaImpressão;
+        return null;
     }
 
     public string LigaAcionamentoLedBuzzer()
     {
-        string LigaAcionamentoLedBuzzer = null;
-
-        return LigaAcionamentoLedBuzzer;
+        return null;
     }
 
     public string DesligaAcionamentoLedBuzzer()
     {
-        string DesligaAcionamentoLedBuzzer = null;
-
-        return DesligaAcionamentoLedBuzzer;
+        return null;
     }
 }
