@@ -85,21 +85,21 @@ public class RotinasMicroterminal
 
         while (true)
         {
-            int SerErr;
-            bool SerErrSta = false;
+            int bytesLidos;
+            bool erroLeitura = false;
             try
             {
-                SerErr = stream.Read(bytes, 0, bytes.Length);
-                if (SerErr == 0) break;
-                rx = System.Text.Encoding.ASCII.GetString(bytes, 0, SerErr);
+                bytesLidos = stream.Read(bytes, 0, bytes.Length);
+                if (bytesLidos == 0) break;
+                rx = System.Text.Encoding.ASCII.GetString(bytes, 0, bytesLidos);
                 
                 ServerCompareRx(rx);
             }
             catch (System.IO.IOException)
             {
-                SerErrSta = true;
+                erroLeitura = true;
             }
-            if (SerErrSta == true)
+            if (erroLeitura == true)
             {
                 break;
             }
@@ -138,7 +138,7 @@ public class RotinasMicroterminal
         Int32 ValChar;
         try
         {
-            ValChar = (Int32)Microsoft.VisualBasic.Strings.Asc(sRx);
+            ValChar = Microsoft.VisualBasic.Strings.Asc(sRx);
    
             Console.WriteLine("RX: " + rx + " CMD:" + ValChar);
 
@@ -483,7 +483,7 @@ public class RotinasMicroterminal
                             {
                                 if (produto.codigoProduto.Equals(dados))
                                 {
-                                    produtoEdicao = JsonConvert.DeserializeObject<MicroterminalProdutoVo>(JsonConvert.SerializeObject(produto)); ;
+                                    produtoEdicao = JsonConvert.DeserializeObject<MicroterminalProdutoVo>(JsonConvert.SerializeObject(produto));
                                     produtoEdicao.opcionais = new List<String>();
                                     break;
                                 }
@@ -560,8 +560,8 @@ public class RotinasMicroterminal
                         //Carregar opcionais
                         
                         bool isOpcional = false;
+                        String opcionaisEscolhidos = "";
                         String opcionaisDisponiveis = "";
-                        String opcionaisIndisponiveis = "";
                         foreach (MicroterminalProdutoVo produto in RotinasMicroterminal.produtos)
                         {
                             if (produto.idProduto.Equals(produtoEdicao.idProduto))
@@ -572,14 +572,14 @@ public class RotinasMicroterminal
 
                                     for (int y = 0; y < produto.opcionais.Count; y++)
                                     {
-                                        String desc1 = produto.opcionais[y];
-                                        String index1 = (y + 1) + "";
-                                        if (produtoEdicao.opcionais.Contains(desc1))
+                                        String descOpcional = produto.opcionais[y];
+                                        String indiceOpcional = (y + 1) + "";
+                                        if (produtoEdicao.opcionais.Contains(descOpcional))
                                         {
-                                            opcionaisDisponiveis += (opcionaisDisponiveis.Length == 0) ? index1 : "," + index1; ;
+                                            opcionaisEscolhidos += (opcionaisEscolhidos.Length == 0) ? indiceOpcional : "," + indiceOpcional;
                                         } else
                                         {
-                                            opcionaisIndisponiveis += (opcionaisIndisponiveis.Length == 0) ? index1 : "," + index1; ;
+                                            opcionaisDisponiveis += (opcionaisDisponiveis.Length == 0) ? indiceOpcional : "," + indiceOpcional;
                                         }
                                     }
                                 }
@@ -589,13 +589,13 @@ public class RotinasMicroterminal
                             }
                         }
 
-                        if (opcionaisIndisponiveis.Length > 0)
+                        if (opcionaisDisponiveis.Length > 0)
                         {
                             rx = "";
                             dados = "";
 
                             ServerSend(cmd.ApagaTela());
-                            ServerSend("OPCOES (" + opcionaisIndisponiveis + "):");
+                            ServerSend("OPCOES (" + opcionaisDisponiveis + "):");
                             ServerSend(cmd.PosicionaCursorLLCC(2, 1));
 
                             Rotina = 9;
