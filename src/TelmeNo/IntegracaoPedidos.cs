@@ -40,9 +40,7 @@ namespace TelmeNo
                 }
 
                 var pedidoJsonObj = (JObject)JsonConvert.DeserializeObject(jsonPedido);
-                JArray listaPedClienteProdutos = new JArray();
-                var teste = pedidoJsonObj["listaPedidoClienteProduto"];
-                listaPedClienteProdutos = (JArray)JsonConvert.DeserializeObject(teste.ToString());
+                JArray listaPedClienteProdutos = (JArray)JsonConvert.DeserializeObject(pedidoJsonObj["listaPedidoClienteProduto"].ToString());
                 float codProduto = 0;
                 string nomeProduto = "";
                 float quantidadeProd = 0;
@@ -210,7 +208,7 @@ namespace TelmeNo
 
                         if (produtosComplementoJsonArray != null)
                         {
-                            int countArrayComplemento = (int)produtosComplementoJsonArray.Count;
+                            int countArrayComplemento = produtosComplementoJsonArray.Count;
                             if (countArrayComplemento > 0)
                             {
                                 // Each complement adds 0.01 to the item. With 3 complements, 0.03
@@ -294,11 +292,11 @@ namespace TelmeNo
                     {
                     }
 
-                    SqlCommand instructionSKU62 = GerarComandProd(codProduto, nomeProduto, precoProd, quantidadeProd, numeroPedido, estimativaDateTime, dataPedido, cliente, valorTotal, valorTaxa, contadorInteiros, guidVenda, guidNf, idTipoEntrega, observacaoProduto);
+                    SqlCommand comandoProduto = GerarComandProd(codProduto, nomeProduto, precoProd, quantidadeProd, numeroPedido, estimativaDateTime, dataPedido, cliente, valorTotal, valorTaxa, contadorInteiros, guidVenda, guidNf, idTipoEntrega, observacaoProduto);
                     // Row counter within the sale. It goes up once for the main item and then once
                     // per complement, so a product's complements get the numbers right after it.
                     contadorInteiros++;
-                    instructionSKU62.ExecuteNonQuery();
+                    comandoProduto.ExecuteNonQuery();
 
                     // Complements are written right after their parent item, so their row counters
                     // follow it.
@@ -654,9 +652,9 @@ namespace TelmeNo
             valorTaxa = 0;
             observacaoProduto = "";
 
-            SqlCommand instructionSKU = GerarComandProd(codProduto, nomeProduto, precoProd, quantidadeProd, numeroPedido, estimativaDateTime, dataPedido, cliente, valorTotal, valorTaxa, contadorInteiros, guidVenda, guidNf, idTipoEntrega, observacaoProduto);
+            SqlCommand comandoComplemento = GerarComandProd(codProduto, nomeProduto, precoProd, quantidadeProd, numeroPedido, estimativaDateTime, dataPedido, cliente, valorTotal, valorTaxa, contadorInteiros, guidVenda, guidNf, idTipoEntrega, observacaoProduto);
 
-            instructionSKU.ExecuteNonQuery();
+            comandoComplemento.ExecuteNonQuery();
         }
 
         /// <summary>
@@ -784,7 +782,7 @@ namespace TelmeNo
             cmdSql.Parameters["@Telefone"].Value = cliente.telefone;
             cmdSql.Parameters["@NomeCliente"].Value = cliente.nome;
             cmdSql.Parameters["@IdCliente"].Value = cliente.id;
-            cmdSql.Parameters["@NumPedido"].Value = numeroPedido; ;
+            cmdSql.Parameters["@NumPedido"].Value = numeroPedido;
             cmdSql.Parameters["@Encerrado"].Value = 1;
             cmdSql.Parameters["@HorarioPrevisto"].Value = estimativaDateTime;
             cmdSql.Parameters["@DataEntrega"].Value = dataPedido;
@@ -920,7 +918,7 @@ namespace TelmeNo
             try
             {
                 String telefoneClienteTalvarex = clienteObj["telefone"].ToString();
-                String dddClienteTalvarex = clienteObj["telefone"].ToString();
+                String telefoneSemDdd = clienteObj["telefone"].ToString();
 
                 var nomeClienteTalvarex = clienteObj["nome"].ToString();
 
@@ -932,8 +930,8 @@ namespace TelmeNo
                 // itself.
                 if (telefoneClienteTalvarex.Length > 9)
                 {
-                    ddd = dddClienteTalvarex.Substring(0, 2);
-                    dddClienteTalvarex = dddClienteTalvarex.Substring(2, dddClienteTalvarex.Length - 2);
+                    ddd = telefoneSemDdd.Substring(0, 2);
+                    telefoneSemDdd = telefoneSemDdd.Substring(2, telefoneSemDdd.Length - 2);
                 }
                 cliente = BuscarCliente(telefoneClienteTalvarex);
 
@@ -1236,7 +1234,7 @@ namespace TelmeNo
                     cmdSql0.Parameters["@Estado_6"].Value = ufStr;
                     cmdSql0.Parameters["@CEP_7"].Value = cep;
                     cmdSql0.Parameters["@DDD_8"].Value = ddd;
-                    cmdSql0.Parameters["@Telefone_9"].Value = dddClienteTalvarex;
+                    cmdSql0.Parameters["@Telefone_9"].Value = telefoneSemDdd;
                     cmdSql0.Parameters["@Cheque_Sem_Fundo_16"].Value = 0;
                     cmdSql0.Parameters["@Mala_Direta_19"].Value = 1;
                     cmdSql0.Parameters["@Fidelidade_21"].Value = 1;
@@ -1346,13 +1344,13 @@ namespace TelmeNo
         /// <summary>
         /// Returns 0 when the city is not found.
         /// </summary>
-        private int BuscarIbgeMunicipio(string obj)
+        private int BuscarIbgeMunicipio(string municipio)
         {
             int idIbgeMunicipio = 0;
 
             SqlCommand sqlCommandIbgeMunicipio = new SqlCommand("SELECT TOP 1 [Codigo IBGE] FROM [dbo].[IBGE Municipio] WHERE [Municipio] = @obj", sqlConn, sqlTrans);
             sqlCommandIbgeMunicipio.Parameters.Add("@obj", System.Data.SqlDbType.NVarChar);
-            sqlCommandIbgeMunicipio.Parameters["@obj"].Value = obj;
+            sqlCommandIbgeMunicipio.Parameters["@obj"].Value = municipio;
            
             SqlDataReader sqlReadIbgeMunicipio = sqlCommandIbgeMunicipio.ExecuteReader();
             if (sqlReadIbgeMunicipio.HasRows)
@@ -1369,23 +1367,23 @@ namespace TelmeNo
         /// <summary>
         /// Returns 0 when the abbreviation is not found.
         /// </summary>
-        private int BuscarIbgeUf(string obj)
+        private int BuscarIbgeUf(string siglaUf)
         {
             int idIbgeUF = 0;
 
-            SqlCommand sqlCommandIbgeMunicipio = new SqlCommand("SELECT TOP 1 [Codigo IBGE] FROM [dbo].[IBGE UF] WHERE [Sigla UF] = @obj", sqlConn, sqlTrans);
-            sqlCommandIbgeMunicipio.Parameters.Add("@obj", System.Data.SqlDbType.NVarChar);
-            sqlCommandIbgeMunicipio.Parameters["@obj"].Value = obj;
+            SqlCommand sqlCommandIbgeUf = new SqlCommand("SELECT TOP 1 [Codigo IBGE] FROM [dbo].[IBGE UF] WHERE [Sigla UF] = @obj", sqlConn, sqlTrans);
+            sqlCommandIbgeUf.Parameters.Add("@obj", System.Data.SqlDbType.NVarChar);
+            sqlCommandIbgeUf.Parameters["@obj"].Value = siglaUf;
 
-            SqlDataReader sqlReadIbgeMunicipio = sqlCommandIbgeMunicipio.ExecuteReader();
-            if (sqlReadIbgeMunicipio.HasRows)
+            SqlDataReader sqlReadIbgeUf = sqlCommandIbgeUf.ExecuteReader();
+            if (sqlReadIbgeUf.HasRows)
             {
-                while (sqlReadIbgeMunicipio.Read())
+                while (sqlReadIbgeUf.Read())
                 {
-                    idIbgeUF = int.Parse(sqlReadIbgeMunicipio["Codigo IBGE"].ToString());
+                    idIbgeUF = int.Parse(sqlReadIbgeUf["Codigo IBGE"].ToString());
                 }
             }
-            sqlReadIbgeMunicipio.Close();
+            sqlReadIbgeUf.Close();
             return idIbgeUF;
         }
     }
