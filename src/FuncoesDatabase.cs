@@ -1,7 +1,6 @@
 using System.Data.OleDb;
 using System.Data;
 using System.Windows.Forms;
-using System.Data.SQLite;
 
 public class FuncoesDatabase
 {

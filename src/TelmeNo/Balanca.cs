@@ -1,6 +1,5 @@
 using SatBrivaDor;
 using System;
-using ZXing;
 
 namespace TelmeNo
 {

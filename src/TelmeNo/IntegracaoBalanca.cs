@@ -121,11 +121,11 @@ namespace TelmeNo
                 {
                     Log.Logar("LOG BALANÇA - Valor indata após regex " + DateTime.Now.ToString() + " " + indata, false);
 
-                    double checkInt;
-                    if (double.TryParse(indata, out checkInt))
+                    double pesoLido;
+                    if (double.TryParse(indata, out pesoLido))
                     {
                         Log.Logar("LOG BALANÇA - Indata é numero " + DateTime.Now.ToString() + " " + indata, false);
-                        Log.Logar("LOG BALANÇA - Indata Double: " + DateTime.Now.ToString() + " " + checkInt, false);
+                        Log.Logar("LOG BALANÇA - Indata Double: " + DateTime.Now.ToString() + " " + pesoLido, false);
 
                         if (indata.Length >= 2)
                         {

@@ -28,33 +28,33 @@ namespace TelmeNo.Sqlite {
         /// empty.
         /// </summary>
         static String RetornaDiretorio() {
-            String text = null;
-            String text2 = System.Environment.GetCommandLineArgs()[0];
-            if (text2 != null && text2 != "") {
-                text = System.IO.Path.GetDirectoryName(text2);
+            String diretorio = null;
+            String executavel = System.Environment.GetCommandLineArgs()[0];
+            if (executavel != null && executavel != "") {
+                diretorio = System.IO.Path.GetDirectoryName(executavel);
             }
-            return text;
+            return diretorio;
         }
 
         public static void CriarBancoSqlite()
         {
             try
             {   
-                String text = "";
+                String diretorio = "";
                 // diretorioGlobal is never assigned in this class, so this branch always falls
                 // back to the executable directory.
                 if (diretorioGlobal != null && diretorioGlobal != "")
                 {
-                    text = diretorioGlobal;
+                    diretorio = diretorioGlobal;
                 }
                 else
                 {
-                    text = RetornaDiretorio();
+                    diretorio = RetornaDiretorio();
                 }
                 // Creates the file only once; an existing database is kept as it is.
-                if (text != null && text != "" && !File.Exists(text + "\\db.sqlite"))
+                if (diretorio != null && diretorio != "" && !File.Exists(diretorio + "\\db.sqlite"))
                 {
-                    SQLiteConnection.CreateFile(text + "\\db.sqlite");
+                    SQLiteConnection.CreateFile(diretorio + "\\db.sqlite");
                 }
             }
             catch (Exception err)
@@ -92,10 +92,10 @@ namespace TelmeNo.Sqlite {
                     cmd.Parameters.AddWithValue("@nomeConfiguracao", nome);
                     cmd.CommandType = CommandType.Text;
 
-                    using(SQLiteDataReader sqLiteDataAdapter1 = cmd.ExecuteReader()) {
-                        if (sqLiteDataAdapter1.HasRows) {
-                            while (sqLiteDataAdapter1.Read()) {
-                                valor = sqLiteDataAdapter1["VALOR"].ToString();
+                    using(SQLiteDataReader leitor = cmd.ExecuteReader()) {
+                        if (leitor.HasRows) {
+                            while (leitor.Read()) {
+                                valor = leitor["VALOR"].ToString();
                             }
                         }
                     }
