@@ -23,7 +23,6 @@ public class RequestTALVAREX
                 }
             }
 
-
             System.Net.HttpWebRequest httpWebRequest = (System.Net.HttpWebRequest)System.Net.WebRequest.Create(url + "MicroterminalComandas/comandoMicroterminal");
 
             httpWebRequest.ContentType = "application/json; charset=UTF-8";
@@ -80,7 +79,6 @@ public class RequestTALVAREX
         UsuarioVo usuario = null;
         try
         {
-
             System.Net.HttpWebRequest httpWebRequest = (System.Net.HttpWebRequest)System.Net.WebRequest.Create(url + "Usuario/login");
 
             httpWebRequest.ContentType = "application/json; charset=UTF-8";
